@@ -22,6 +22,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
+using static MeetingDesk.OAuthSupport;
 
 namespace MeetingDesk
 {
@@ -318,7 +319,7 @@ namespace MeetingDesk
             string apiUrl = string.IsNullOrWhiteSpace(token.ApiUrl) ? DefaultApiUrl : token.ApiUrl.TrimEnd('/');
             var request = new HttpRequestMessage(method, apiUrl + path);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-            if (body != null) request.Content = new StringContent(SerializeObject(body), Encoding.UTF8, "application/json");
+            if (body != null) request.Content = new StringContent(OAuthSupport.Serialize(body), Encoding.UTF8, "application/json");
             HttpResponseMessage response = await httpClient.SendAsync(request);
             string content = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode) throw new InvalidOperationException("Zoom API request failed (" + (int)response.StatusCode + "). " + ExtractApiError(content));
@@ -533,60 +534,9 @@ namespace MeetingDesk
             if (File.Exists(tokenPath)) File.Delete(tokenPath);
             File.Move(temporaryPath, tokenPath);
         }
-        private static async Task<string> ReadRequestTargetAsync(NetworkStream stream)
-        {
-            var reader = new StreamReader(stream, Encoding.ASCII, false, 4096, true);
-            string requestLine = await reader.ReadLineAsync();
-            if (string.IsNullOrWhiteSpace(requestLine)) throw new InvalidOperationException("The OAuth callback was empty.");
-            string[] parts = requestLine.Split(' ');
-            if (parts.Length < 2) throw new InvalidOperationException("The OAuth callback was invalid.");
-            string line;
-            do { line = await reader.ReadLineAsync(); } while (!string.IsNullOrEmpty(line));
-            return parts[1];
-        }
-
-        private static async Task WriteBrowserResponseAsync(NetworkStream stream, string title, string message)
-        {
-            string body = "<!doctype html><html><head><meta charset=\"utf-8\"><title>" + title + "</title><style>body{font-family:Segoe UI,Arial;margin:48px;color:#10233f}h1{font-size:24px}p{color:#56657a}</style></head><body><h1>" + title + "</h1><p>" + message + "</p></body></html>";
-            byte[] bytes = Encoding.UTF8.GetBytes(body);
-            string header = "HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n";
-            byte[] headerBytes = Encoding.ASCII.GetBytes(header);
-            await stream.WriteAsync(headerBytes, 0, headerBytes.Length);
-            await stream.WriteAsync(bytes, 0, bytes.Length);
-            await stream.FlushAsync();
-        }
-
-        private static Dictionary<string, string> ParseQuery(string query)
-        {
-            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            string text = (query ?? "").TrimStart('?');
-            foreach (string pair in text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string[] parts = pair.Split(new[] { '=' }, 2);
-                string key = Uri.UnescapeDataString(parts[0].Replace("+", " "));
-                string value = parts.Length > 1 ? Uri.UnescapeDataString(parts[1].Replace("+", " ")) : "";
-                result[key] = value;
-            }
-            return result;
-        }
-
         private static string NormalizeRedirectPath(string path)
         {
-            string normalized = string.IsNullOrWhiteSpace(path) ? "/zoom/oauth/callback" : path.Trim();
-            if (!normalized.StartsWith("/")) normalized = "/" + normalized;
-            return normalized.TrimEnd('/');
-        }
-
-        private static string RandomUrlSafe(int bytes)
-        {
-            byte[] data = new byte[bytes];
-            using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(data);
-            return Base64Url(data);
-        }
-
-        private static string Base64Url(byte[] value)
-        {
-            return Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return NormalizePath(path, "/zoom/oauth/callback");
         }
 
         private static string BuildDisplayName(ZoomProfileResponse profile)
@@ -605,20 +555,6 @@ namespace MeetingDesk
             return json.Length > 240 ? json.Substring(0, 240) + "…" : json;
         }
 
-        private static T Deserialize<T>(string json) where T : class
-        {
-            if (string.IsNullOrWhiteSpace(json)) return null;
-            try
-            {
-                using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
-                {
-                    var serializer = new DataContractJsonSerializer(typeof(T));
-                    return serializer.ReadObject(stream) as T;
-                }
-            }
-            catch { return null; }
-        }
-
         private static T DeserializeFile<T>(string path) where T : class
         {
             return Deserialize<T>(File.ReadAllText(path, Encoding.UTF8));
@@ -634,14 +570,5 @@ namespace MeetingDesk
             }
         }
 
-        private static string SerializeObject(object value)
-        {
-            using (var stream = new MemoryStream())
-            {
-                var serializer = new DataContractJsonSerializer(value.GetType());
-                serializer.WriteObject(stream, value);
-                return Encoding.UTF8.GetString(stream.ToArray());
-            }
-        }
     }
 }

@@ -327,62 +327,6 @@ namespace MeetingDesk
             return await store.SynchronizeAsync("Zoom", () => zoomOAuth.GetMeetingsAsync(), meeting => zoomOAuth.UpdateMeetingAsync(meeting), meeting => zoomOAuth.DeleteMeetingAsync(meeting), meeting => zoomOAuth.CreateMeetingAsync(meeting));
         }
 
-        private async Task CreateZoomWebinarAsync(TextBlock status)
-        {
-            DateTime start = RoundedStart();
-            MeetingItem draft = new MeetingItem
-            {
-                Platform = "Zoom",
-                Subject = "New Zoom Webinar",
-                Start = start,
-                Duration = 60,
-                IsWebinar = true
-            };
-            ScheduleDialog dialog = new ScheduleDialog(draft, "Zoom", true) { Owner = this };
-            if (dialog.ShowDialog() != true)
-                return;
-
-            if (!zoomOAuth.IsSignedIn)
-            {
-                store.Add(dialog.Meeting);
-                store.Save();
-                status.Text = "The webinar was saved locally. Sign in to Zoom to create it in your Zoom account.";
-                ShowView("Zoom");
-                return;
-            }
-
-            status.Text = "Creating the Zoom webinar...";
-            try
-            {
-                MeetingItem created = await zoomOAuth.CreateMeetingAsync(dialog.Meeting);
-                store.Add(created);
-                store.Save();
-                status.Text = string.IsNullOrWhiteSpace(created.WebinarLicenseFailure)
-                    ? "Zoom webinar created. It requires your Zoom account to have a webinar license."
-                    : created.WebinarLicenseFailure;
-            }
-            catch (Exception ex)
-            {
-                // A Webinar license is not available for every Zoom account. Preserve the user's
-                // selected webinar intent and retry the exact same endpoint/scope with the API's
-                // documented webinar-specific request shape before treating the creation as failed.
-                try
-                {
-                    MeetingItem created = await zoomOAuth.CreateMeetingAsync(dialog.Meeting, true);
-                    store.Add(created);
-                    store.Save();
-                    status.Text = "Zoom accepted the webinar fallback request. A Zoom Webinar license may still be required by Zoom.";
-                }
-                catch (Exception fallbackException)
-                {
-                    store.Add(dialog.Meeting);
-                    store.Save();
-                    status.Text = "The webinar was saved locally, but Zoom rejected creation: " + fallbackException.Message;
-                }
-                ShowView("Zoom");
-            }
-        }
-
         private FrameworkElement BuildTeamsView()
         {
             bool signedIn = microsoftOAuth.IsSignedIn;
