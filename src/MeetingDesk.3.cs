@@ -87,7 +87,7 @@ namespace MeetingDesk
 
                 static DateTime StartOfWeek(DateTime value)
                 {
-                        int offset = (7 + (int)value.DayOfWeek) % 7;
+                        int offset = (7 + (int)value.DayOfWeek - (int)DayOfWeek.Monday) % 7;
                         return value.Date.AddDays(-offset);
                 }
 
@@ -199,6 +199,79 @@ namespace MeetingDesk
                 private async void AddZoomMeetingClick(object sender, RoutedEventArgs e)
                 {
                         await AddMeetingAsync("Zoom");
+                }
+
+                static FrameworkElement ZoomSoftwarePanel(string title, string text, TextBlock status, params Button[] buttons)
+                {
+                        var content = new StackPanel();
+                        content.Children.Add(Ui.Text(title, 15, Ui.Ink, FontWeights.SemiBold));
+                        var description = Ui.Text(text, 12, Ui.Muted);
+                        description.Margin = new Thickness(0, 4, 0, 10);
+                        content.Children.Add(description);
+                        var row = new WrapPanel();
+                        foreach (var button in buttons)
+                        {
+                                button.Margin = new Thickness(0, 0, 8, 8);
+                                row.Children.Add(button);
+                        }
+                        content.Children.Add(row);
+                        if (status != null) content.Children.Add(status);
+                        var card = Ui.Card(content);
+                        card.Margin = new Thickness(0, 0, 7, 0);
+                        return card;
+                }
+
+                FrameworkElement BuildSettingsView()
+                {
+                        var stack = new StackPanel();
+                        stack.Children.Add(Ui.Header(Ui.Icons.Settings, Ui.Brush("#475569"), "Settings", "Reminders and automatic joining"));
+                        var reminders = new StackPanel();
+                        reminders.Children.Add(Ui.Text("Reminder lead time (minutes)", 13, Ui.Ink, FontWeights.SemiBold));
+                        var reminderBox = SettingCombo(store.Settings.ReminderMinutes, "1", "5", "10", "15", "30", "60");
+                        reminderBox.SelectionChanged += delegate { store.Settings.ReminderMinutes = ParseInt(reminderBox.SelectedItem, 15); store.Save(); };
+                        reminders.Children.Add(reminderBox);
+                        var remindersCard = Ui.Card(reminders);
+                        remindersCard.Margin = new Thickness(0, 20, 0, 14);
+                        stack.Children.Add(remindersCard);
+
+                        var joining = new StackPanel();
+                        joining.Children.Add(Ui.Text("Automatic joining", 13, Ui.Ink, FontWeights.SemiBold));
+                        var automatic = Ui.Toggle(store.Settings.AutomaticJoining, Ui.Blue);
+                        automatic.Click += delegate { store.Settings.AutomaticJoining = automatic.IsChecked == true; store.Save(); };
+                        joining.Children.Add(SettingToggleRow("Join meetings that have auto-join on", Ui.Ink, automatic));
+                        joining.Children.Add(Ui.Text("Join ahead of the start (seconds)", 12, Ui.Ink));
+                        var aheadBox = SettingCombo(store.Settings.JoinAheadSeconds, "0", "30", "60", "120", "300");
+                        aheadBox.SelectionChanged += delegate { store.Settings.JoinAheadSeconds = ParseInt(aheadBox.SelectedItem, 60); store.Save(); };
+                        joining.Children.Add(aheadBox);
+                        var zoom = Ui.Toggle(store.Settings.ZoomAutoJoin, Ui.Blue);
+                        zoom.Click += delegate { store.Settings.ZoomAutoJoin = zoom.IsChecked == true; store.Save(); };
+                        var teams = Ui.Toggle(store.Settings.TeamsAutoJoin, Ui.Teams);
+                        teams.Click += delegate { store.Settings.TeamsAutoJoin = teams.IsChecked == true; store.Save(); };
+                        var google = Ui.Toggle(store.Settings.GoogleAutoJoin, Ui.Meet);
+                        google.Click += delegate { store.Settings.GoogleAutoJoin = google.IsChecked == true; store.Save(); };
+                        joining.Children.Add(SettingToggleRow("Auto-join Zoom meetings", Ui.Blue, zoom));
+                        joining.Children.Add(SettingToggleRow("Auto-join Microsoft Teams meetings", Ui.Teams, teams));
+                        joining.Children.Add(SettingToggleRow("Auto-join Google Meet meetings", Ui.Meet, google));
+                        stack.Children.Add(Ui.Card(joining));
+                        return new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+                }
+
+                static ComboBox SettingCombo(int current, params object[] values)
+                {
+                        var box = Ui.Combo(values);
+                        if (!box.Items.Contains(current.ToString())) box.Items.Add(current.ToString());
+                        box.SelectedItem = current.ToString();
+                        box.Margin = new Thickness(0, 6, 0, 10);
+                        return box;
+                }
+        }
+
+        // What MeetingDesk itself controls for a provider's meeting series.
+        static class SeriesControlInfo
+        {
+                public static string ForService(string service)
+                {
+                        return "MeetingDesk schedules " + service + " series with their title, start, duration, recurrence and end in your account.";
                 }
         }
 }

@@ -8,25 +8,28 @@ namespace MeetingDesk
 {
     public sealed partial class MainWindow : Window
     {
-        private async void DisconnectGoogleMeetAsync()
+        private sealed partial class GoogleMeetViewHandlers
         {
-            if (googleOAuth.IsSignedIn)
+            public async void DisconnectGoogleMeetAsync()
             {
-                var answer=MessageBox.Show(this,"Disconnect this Google account from MeetingDesk?\n\nThe protected local sign-in token and locally synchronized Google Calendar rows will be removed. Calendar events in Google will not be deleted.","Disconnect Google",MessageBoxButton.YesNo,MessageBoxImage.Question);if(answer!=MessageBoxResult.Yes)return; googleOAuth.DisconnectLocal();store.Meetings.RemoveAll(m=>m.Platform=="Google Meet"&&m.Source=="Google Calendar");store.Save();ShowView("Google Meet");return;
+                if (owner.googleOAuth.IsSignedIn)
+                {
+                    var answer=MessageBox.Show(owner,"Disconnect this Google account from MeetingDesk?\n\nThe protected local sign-in token and locally synchronized Google Calendar rows will be removed. Calendar events in Google will not be deleted.","Disconnect Google",MessageBoxButton.YesNo,MessageBoxImage.Question);if(answer!=MessageBoxResult.Yes)return; owner.googleOAuth.DisconnectLocal();owner.store.Meetings.RemoveAll(m=>m.Platform=="Google Meet"&&m.Source=="Google Calendar");owner.store.Save();owner.ShowView("Google Meet");return;
+                }
+                signIn.IsEnabled=false;
+                try{ await owner.googleOAuth.ConnectAsync(owner);await owner.SyncGoogleAsync();owner.ShowView("Google Meet"); }
+                catch(OperationCanceledException){owner.ShowView("Google Meet");}
+                catch(Exception ex){ MessageBox.Show(owner,ex.Message,"Connect Google",MessageBoxButton.OK,MessageBoxImage.Error); owner.ShowView("Google Meet");}
             }
-            signIn.IsEnabled=false;
-            try{ await googleOAuth.ConnectAsync(this);await SyncGoogleAsync();ShowView("Google Meet"); }
-            catch(OperationCanceledException){ShowView("Google Meet");}
-            catch(Exception ex){ MessageBox.Show(this,ex.Message,"Connect Google",MessageBoxButton.OK,MessageBoxImage.Error); ShowView("Google Meet");}
-        }
-        private async void SyncGoogleNowAsync(){sync.IsEnabled=false;try{await SyncGoogleAsync();ShowView("Google Meet");}catch(Exception ex){MessageBox.Show(this,ex.Message,"Sync Google Calendar",MessageBoxButton.OK,MessageBoxImage.Error);sync.IsEnabled=true;}}
-        private async void CreateGoogleMeetAsync()
-        {
-            createButton.IsEnabled=false;
-            try{ var m=new MeetingItem{Title=string.IsNullOrWhiteSpace(meetTitle.Text)?"New Google Meet":meetTitle.Text.Trim(),Platform="Google Meet",Start=DateTime.Now,DurationMinutes=60,Source="Google Calendar"};
-                var created=await googleOAuth.CreateMeetingAsync(m);AddOrReplace(created);createdJoinUrl=created.JoinUrl;joinCreated.IsEnabled=!string.IsNullOrWhiteSpace(createdJoinUrl);
-                createHelp.Text=string.IsNullOrWhiteSpace(createdJoinUrl)?"Created in Google Calendar. The Meet link is still being prepared; use Refresh in a moment.":"Created in Google Calendar. The Meet link is ready.";}
-            catch(Exception ex){createHelp.Text=ex.Message;}finally{createButton.IsEnabled=googleOAuth.IsSignedIn;}
+            public async void SyncGoogleNowAsync(){sync.IsEnabled=false;try{await owner.SyncGoogleAsync();owner.ShowView("Google Meet");}catch(Exception ex){MessageBox.Show(owner,ex.Message,"Sync Google Calendar",MessageBoxButton.OK,MessageBoxImage.Error);sync.IsEnabled=true;}}
+            public async void CreateGoogleMeetAsync()
+            {
+                createButton.IsEnabled=false;
+                try{ var m=new MeetingItem{Title=string.IsNullOrWhiteSpace(meetTitle.Text)?"New Google Meet":meetTitle.Text.Trim(),Platform="Google Meet",Start=DateTime.Now,DurationMinutes=60,Source="Google Calendar"};
+                    var created=await owner.googleOAuth.CreateMeetingAsync(m);owner.AddOrReplace(created);createdJoinUrl=created.JoinUrl;joinCreated.IsEnabled=!string.IsNullOrWhiteSpace(createdJoinUrl);
+                    createHelp.Text=string.IsNullOrWhiteSpace(createdJoinUrl)?"Created in Google Calendar. The Meet link is still being prepared; use Refresh in a moment.":"Created in Google Calendar. The Meet link is ready.";}
+                catch(Exception ex){createHelp.Text=ex.Message;}finally{createButton.IsEnabled=owner.googleOAuth.IsSignedIn;}
+            }
         }
         private async void RefreshMeetingsAsync()
         {

@@ -29,6 +29,14 @@ namespace MeetingDesk
         private readonly DispatcherTimer automationTimer;
         private readonly ReminderNotifier reminderNotifier;
         private string currentView;
+        private Grid volume;
+        private DataGrid table;
+        private Button refresh;
+        private Button upcoming;
+        private Button history;
+        private Button details;
+        private Button summary;
+        private string normalized;
         private DateTime lastAutomationTick = DateTime.Now;
         public MainWindow()
         {
@@ -37,11 +45,7 @@ namespace MeetingDesk
             microsoftOAuth = new MicrosoftOAuthService();
             googleOAuth = new GoogleOAuthService();
             zoomMeetingSdk = new ZoomMeetingSdkBridge();
-            reminderNotifier = new ReminderNotifier(meeting =>
-            {
-                if (meeting != null && !string.IsNullOrWhiteSpace(meeting.JoinUrl))
-                    OpenMeeting(meeting.JoinUrl);
-            });
+            reminderNotifier = new ReminderNotifier(JoinMeetingItem);
             navButtons = new Dictionary<string, Button>();
             Title = "MeetingDesk";
             Width = 1090;
@@ -66,14 +70,7 @@ namespace MeetingDesk
             automationTimer.Start();
             // Scheduler state must also advance after standby and while views are idle.
             try { Microsoft.Win32.SystemEvents.PowerModeChanged += SystemPowerModeChanged; } catch { }
-            Closed += (sender, args) =>
-            {
-                try { store.Save(); } catch { }
-                automationTimer.Stop();
-                reminderNotifier.Dispose();
-                zoomMeetingSdk.Dispose();
-                try { Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemPowerModeChanged; } catch { }
-            };
+            Closed += WindowClosed;
             Loaded += async (sender, args) =>
             {
                 // Web sessions are intentionally created only when a native control is opened.
@@ -214,12 +211,12 @@ namespace MeetingDesk
             {
                 Content = "Start with video off",
                 Margin = new Thickness(0, 0, 18, 0),
-                IsEnabled = false
+                IsEnabled = zoomMeetingSdk.CanJoinNatively
             };
             CheckBox audio = new CheckBox
             {
                 Content = "Don't connect audio",
-                IsEnabled = false
+                IsEnabled = zoomMeetingSdk.CanJoinNatively
             };
             string optionReason = zoomMeetingSdk.AvailabilityMessage;
             video.ToolTip = optionReason;
@@ -249,6 +246,13 @@ namespace MeetingDesk
                 connectedCard.Margin = new Thickness(0, 0, 0, 14);
                 stack.Children.Add(connectedCard);
             }
+            Func<MeetingItem, Task<MeetingItem>> zoomRemoteCreate = zoomOAuth.IsSignedIn ? (Func<MeetingItem, Task<MeetingItem>>)zoomOAuth.CreateMeetingAsync : null;
+            Func<Task> zoomRefresh = zoomOAuth.IsSignedIn ? (Func<Task>)(async () => await SyncZoomMeetingsAsync()) : null;
+            volume = new Grid { Margin = new Thickness(0, 0, 0, 14) };
+            volume.ColumnDefinitions.Add(new ColumnDefinition());
+            volume.ColumnDefinitions.Add(new ColumnDefinition());
+            ShowZoomPanels(zoomRemoteCreate, zoomRefresh);
+            stack.Children.Add(volume);
             stack.Children.Add(MeetingTable("Zoom", true));
             scroll.Content = stack;
             panel.Children.Add(scroll);
@@ -257,22 +261,17 @@ namespace MeetingDesk
             {
                 if (zoomOAuth.IsSignedIn)
                 {
-                    zoomOAuth.SignOut();
+                    zoomOAuth.DisconnectLocal();
                     store.Save();
                     status.Text = "Zoom was disconnected.";
                     ShowView("Zoom");
                     return;
                 }
                 status.Text = "Opening Zoom sign-in in your browser...";
-                ZoomAccountInfo account = await zoomOAuth.SignInAsync(url => OpenUrl(url));
-                Dictionary<string, int> zoomReport = await store.SynchronizeAsync(
-                    "Zoom",
-                    async () => await zoomOAuth.GetMeetingsAsync(),
-                    meeting => zoomOAuth.UpdateMeetingAsync(meeting),
-                    meeting => zoomOAuth.DeleteMeetingAsync(meeting),
-                    meeting => zoomOAuth.CreateMeetingAsync(meeting));
+                await zoomOAuth.ConnectAsync(this);
+                int importedCount = await SyncZoomMeetingsAsync();
                 store.Save();
-                status.Text = "Connected as " + account.DisplayName + "." + FormatSynchronisation(zoomReport);
+                status.Text = "Connected as " + zoomOAuth.DisplayName + ". " + importedCount + " Zoom meetings imported.";
                 ShowView("Zoom");
             };
             sync.Click += async (sender, e) =>
@@ -287,44 +286,17 @@ namespace MeetingDesk
                 if (zoomOAuth.IsSignedIn) OpenInternalSite(ZoomNewMeetingUrl, "Zoom new meeting");
                 else status.Text = "Sign in to Zoom before creating a meeting.";
             };
-            join.Click += (sender, e) => JoinPlatform("Zoom");
-            schedule.Click += async (sender, e) =>
-            {
-                MeetingItem draft = new MeetingItem
-                {
-                    Platform = "Zoom",
-                    Subject = "New Zoom Meeting",
-                    Start = RoundedStart(),
-                    Duration = 30
-                };
-                ScheduleDialog dialog = new ScheduleDialog(draft, "Zoom") { Owner = this };
-                if (dialog.ShowDialog() == true)
-                {
-                    try
-                    {
-                        MeetingItem created = await zoomOAuth.CreateMeetingAsync(dialog.Meeting);
-                        store.Add(created);
-                        store.Save();
-                        ShowView("Zoom");
-                    }
-                    catch (Exception)
-                    {
-                        store.Add(dialog.Meeting);
-                        store.Save();
-                        ShowView("Zoom");
-                    }
-                }
-            };
+            Action<string> joinZoom = target => OpenMeetingFromDashboard(target, audio.IsChecked == true, video.IsChecked == true);
+            join.Click += (sender, e) => JoinPlatform("Zoom", joinZoom);
+            schedule.Click += AddZoomMeetingClick;
             webinar.Click += async (sender, e) => await CreateZoomWebinarAsync(status);
-            Func<MeetingItem, Task<MeetingItem>> zoomRemoteCreate = zoomOAuth.IsSignedIn ? (Func<MeetingItem, Task<MeetingItem>>)zoomOAuth.CreateMeetingAsync : null;
-            Func<Task> zoomRefresh = zoomOAuth.IsSignedIn ? (Func<Task>)(async () => await SyncZoomMeetingsAsync()) : null;
-            autoJoin.Click += (sender, e) => JoinPlatform("Zoom");
+            autoJoin.Click += (sender, e) => JoinPlatform("Zoom", joinZoom);
             return panel;
         }
 
         private async Task<int> SyncZoomMeetingsAsync()
         {
-            return await store.SynchronizeAsync("Zoom", () => zoomOAuth.GetMeetingsAsync(), meeting => zoomOAuth.UpdateMeetingAsync(meeting), meeting => zoomOAuth.DeleteMeetingAsync(meeting), meeting => zoomOAuth.CreateMeetingAsync(meeting));
+            return await SyncZoomAccountAsync();
         }
 
         private FrameworkElement BuildTeamsView()
@@ -394,64 +366,179 @@ namespace MeetingDesk
             webCard.Margin = new Thickness(0, 0, 0, 16);
             stack.Children.Add(webCard);
             stack.Children.Add(UpcomingPanel("Microsoft Teams"));
-            signIn.Click += async (sender, e) =>
-            {
-                if (microsoftOAuth.IsSignedIn)
-                {
-                    microsoftOAuth.SignOut();
-                    store.Save();
-                    ShowView("Teams");
-                    return;
-                }
-                info.Text = "Opening Microsoft sign-in in your browser...";
-                MicrosoftAccountInfo account = await microsoftOAuth.SignInAsync(url => OpenUrl(url));
-                Dictionary<string, int> teamsReport = await store.SynchronizeAsync(
-                    "Microsoft Teams",
-                    () => microsoftOAuth.GetMeetingsAsync(),
-                    null,
-                    null,
-                    meeting => microsoftOAuth.CreateMeetingAsync(meeting));
-                store.Save();
-                info.Text = "Connected as " + account.DisplayName + "." + FormatSynchronisation(teamsReport);
-                ShowView("Teams");
-            };
-            sync.Click += async (sd, ev) =>
-            {
-                info.Text = "Synchronising Microsoft Teams meetings...";
-                int importedCount = await SyncMicrosoftAsync();
-                store.Save();
-                info.Text = "Synchronisation complete: " + importedCount + " Teams calendar events imported.";
-            };
-            string createdJoinUrl = "";
-            createButton.Click += async (sender, e) =>
-            {
-                if (!microsoftOAuth.IsSignedIn)
-                {
-                    info.Text = "Sign in to Microsoft before creating a Teams meeting.";
-                    return;
-                }
-                info.Text = "Creating the Teams meeting...";
-                try
-                {
-                    MeetingItem draft = new MeetingItem { Platform = "Microsoft Teams", Subject = subject.Text, Start = RoundedStart(), Duration = 30 };
-                    MeetingItem created = await microsoftOAuth.CreateMeetingAsync(draft);
-                    store.Add(created);
-                    store.Save();
-                    info.Text = "Teams meeting created. Opening a Teams window to join...";
-                    OpenMeeting(created.JoinUrl);
-                    ShowView("Teams");
-                }
-                catch (Exception ex)
-                {
-                    info.Text = "Couldn't create the Teams meeting: " + ex.Message;
-                }
-            };
-            joinCreated.Click += (sender, e) => { if (!string.IsNullOrWhiteSpace(createdJoinUrl)) OpenMeeting(createdJoinUrl); };
             open.Click += (sender, e) => OpenInternalSite(TeamsWebUrl, "Microsoft Teams");
             Func<MeetingItem, Task<MeetingItem>> remoteCreate = signedIn ? (Func<MeetingItem, Task<MeetingItem>>)microsoftOAuth.CreateMeetingAsync : null;
             Func<Task> remoteRefresh = signedIn ? (Func<Task>)SyncMicrosoftAsync : null;
-            autoJoin.Click += (sender, e) => JoinPlatform("Microsoft Teams");
+            TeamsViewHandlers handlers = new TeamsViewHandlers
+            {
+                signIn = signIn,
+                sync = sync,
+                subject = subject,
+                createButton = createButton,
+                joinCreated = joinCreated,
+                info = info,
+                createdJoinUrl = "",
+                remoteCreate = remoteCreate,
+                remoteRefresh = remoteRefresh,
+                owner = this
+            };
+            signIn.Click += handlers.ConnectMicrosoft;
+            sync.Click += handlers.SyncTeams;
+            createButton.Click += handlers.CreateTeamsMeeting;
+            joinCreated.Click += handlers.JoinTeams;
+            autoJoin.Click += handlers.ManageTeamsAuto;
             return new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        }
+
+        private void RefreshCurrent()
+        {
+            ShowView(currentView);
+        }
+
+        private void AddOrReplace(MeetingItem meeting)
+        {
+            store.Meetings.RemoveAll(m => m.Id == meeting.Id);
+            store.Meetings.Add(meeting);
+            store.Save();
+        }
+
+        private void OpenInternalSite(string url, string title)
+        {
+            BrowserWindow.Create(this, url, title).Show();
+        }
+
+        private void JoinPlatform(string platform, Action<string> open = null)
+        {
+            Func<MeetingItem, Task<MeetingItem>> remoteCreate = null;
+            Func<Task> remoteRefresh = null;
+            if (platform == "Zoom" && zoomOAuth.IsSignedIn)
+            {
+                remoteCreate = zoomOAuth.CreateMeetingAsync;
+                remoteRefresh = SyncZoomMeetingsAsync;
+            }
+            else if ((platform == "Teams" || platform == "Microsoft Teams") && microsoftOAuth.IsSignedIn)
+            {
+                remoteCreate = microsoftOAuth.CreateMeetingAsync;
+                remoteRefresh = SyncMicrosoftAsync;
+            }
+            else if (platform == "Google Meet" && googleOAuth.IsSignedIn)
+            {
+                remoteCreate = googleOAuth.CreateMeetingAsync;
+                remoteRefresh = SyncGoogleAsync;
+            }
+            new AutoJoinDialog(this, store, platform, open ?? OpenMeeting, remoteCreate, remoteRefresh).ShowDialog();
+            RefreshCurrent();
+        }
+
+        private Button ActionTile(string glyph, string title, string subtitle, System.Windows.Media.Brush accent, bool primary = false)
+        {
+            System.Windows.Media.Brush foreground = primary ? System.Windows.Media.Brushes.White : Ui.Ink;
+            StackPanel content = new StackPanel { Margin = new Thickness(0, 12, 0, 12) };
+            Border icon = Ui.IconBadge(glyph, primary ? System.Windows.Media.Brushes.White : accent, primary ? accent : System.Windows.Media.Brushes.White, 34);
+            icon.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            content.Children.Add(icon);
+            TextBlock titleText = Ui.Text(title, 14, foreground, System.Windows.FontWeights.SemiBold);
+            titleText.Margin = new Thickness(0, 10, 0, 2);
+            content.Children.Add(titleText);
+            content.Children.Add(Ui.Text(subtitle, 11, primary ? System.Windows.Media.Brushes.White : Ui.Muted));
+            Button tile = Ui.Button("", primary ? accent : System.Windows.Media.Brushes.White, foreground, double.NaN);
+            tile.Content = content;
+            tile.Height = double.NaN;
+            tile.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
+            return tile;
+        }
+
+        private static void AddTile(Grid grid, Button tile, int column)
+        {
+            tile.Margin = new Thickness(column == 0 ? 0 : 6, 0, column == grid.ColumnDefinitions.Count - 1 ? 0 : 6, 0);
+            Grid.SetColumn(tile, column);
+            grid.Children.Add(tile);
+        }
+
+        private FrameworkElement UpcomingPanel(string platform)
+        {
+            return MeetingTable(platform, false);
+        }
+
+        private FrameworkElement MeetingTable(string platform, bool zoomTools)
+        {
+            normalized = platform == "Teams" ? "Microsoft Teams" : platform;
+            StackPanel panel = new StackPanel();
+            DockPanel toolbar = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
+            StackPanel tools = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            Button join = Ui.SecondaryButton("Join", 70);
+            join.Click += MeetingCalendarOpen_Click;
+            tools.Children.Add(join);
+            if (zoomTools)
+            {
+                details = Ui.SecondaryButton("Details", 84);
+                summary = Ui.SecondaryButton("Summary", 92);
+                details.Margin = new Thickness(8, 0, 0, 0);
+                summary.Margin = new Thickness(8, 0, 0, 0);
+                details.Click += Details_Click;
+                summary.Click += Summary_Click;
+                tools.Children.Add(details);
+                tools.Children.Add(summary);
+            }
+            else
+            {
+                refresh = Ui.IconButton("\uE72C", System.Windows.Media.Brushes.White, Ui.Ink, 38, "Refresh calendar");
+                refresh.Margin = new Thickness(8, 0, 0, 0);
+                refresh.Click += async (sender, e) => await RefreshCalendarAsync(normalized);
+                tools.Children.Add(refresh);
+            }
+            DockPanel.SetDock(tools, System.Windows.Controls.Dock.Right);
+            toolbar.Children.Add(tools);
+            StackPanel tabs = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            upcoming = Ui.SecondaryButton("Upcoming", 96);
+            history = Ui.SecondaryButton("History", 86);
+            history.Margin = new Thickness(8, 0, 0, 0);
+            upcoming.Click += Upcoming_Click;
+            history.Click += History_Click;
+            tabs.Children.Add(upcoming);
+            tabs.Children.Add(history);
+            toolbar.Children.Add(tabs);
+            panel.Children.Add(toolbar);
+            table = CreateDataGrid(new List<MeetingItem>(), zoomTools);
+            panel.Children.Add(table);
+            Upcoming_Click(this, null);
+            return Ui.Card(panel);
+        }
+
+        private static DataGrid CreateDataGrid(IList<MeetingItem> items, bool zoomColumns)
+        {
+            DataGrid grid = new DataGrid
+            {
+                ItemsSource = items,
+                AutoGenerateColumns = false,
+                IsReadOnly = true,
+                SelectionMode = DataGridSelectionMode.Single,
+                HeadersVisibility = DataGridHeadersVisibility.Column,
+                GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
+                HorizontalGridLinesBrush = Ui.Border,
+                BorderBrush = Ui.Border,
+                Background = System.Windows.Media.Brushes.White,
+                RowHeight = 34,
+                MinHeight = 160
+            };
+            AddColumn(grid, "Title", "Title", new DataGridLength(1, DataGridLengthUnitType.Star));
+            AddColumn(grid, "Platform", "Platform", new DataGridLength(120));
+            AddColumn(grid, "Next", "NextWhenText", new DataGridLength(140));
+            AddColumn(grid, "Duration", "DurationText", new DataGridLength(80));
+            AddColumn(grid, "Repeat", "Repeat", new DataGridLength(110));
+            AddColumn(grid, "Auto-join", "AutoJoinText", new DataGridLength(80));
+            if (zoomColumns)
+            {
+                AddColumn(grid, "Meeting ID", "ProviderId", new DataGridLength(120));
+                AddColumn(grid, "Kind", "EntityKind", new DataGridLength(80));
+            }
+            else AddColumn(grid, "Source", "Source", new DataGridLength(120));
+            return grid;
+        }
+
+        private static void AddColumn(DataGrid grid, string header, string property, DataGridLength width)
+        {
+            grid.Columns.Add(new DataGridTextColumn { Header = header, Binding = new System.Windows.Data.Binding(property), Width = width });
         }
     }
 }

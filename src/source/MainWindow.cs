@@ -33,7 +33,7 @@ namespace MeetingDesk
             }
         }
 
-        private async Task SyncRegularAccountsAsync()
+        private async Task SyncConnectedCalendarsAsync()
         {
             var errors = new List<string>();
             if (zoomOAuth.IsSignedIn)
@@ -93,9 +93,31 @@ namespace MeetingDesk
             OpenInternalSite(url, provider);
         }
 
-        private async void OpenMeetingUrl(string target)
+        private async void OpenMeeting(string target)
         {
             await OpenMeetingCoreAsync(target, false, false);
+        }
+
+        private static bool RegexDigitsOnly(string value)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(value ?? "", @"^[0-9\s]+$");
+        }
+
+        private void MergeProviderCalendar(string platform, string source, IList<MeetingItem> items)
+        {
+            var old = store.Meetings.Where(m => m.Platform == platform && m.Source == source && !string.IsNullOrWhiteSpace(m.ProviderId))
+                .GroupBy(m => m.ProviderId).ToDictionary(g => g.Key, g => g.First());
+            foreach (var fresh in items)
+            {
+                MeetingItem previous;
+                if (!old.TryGetValue(fresh.ProviderId, out previous)) continue;
+                fresh.AutoJoin = previous.AutoJoin;
+                fresh.LastReminderOccurrenceKey = previous.LastReminderOccurrenceKey;
+                fresh.LastAutoJoinOccurrenceKey = previous.LastAutoJoinOccurrenceKey;
+            }
+            store.Meetings.RemoveAll(m => m.Platform == platform && m.Source == source);
+            store.Meetings.AddRange(items);
+            store.Save();
         }
 
         private async void OpenMeetingFromDashboard(string target, bool audioOff, bool videoOff)

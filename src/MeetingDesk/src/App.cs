@@ -250,6 +250,7 @@ namespace MeetingDesk
         public static TextBlock Text(string value, double size, Brush color, FontWeight weight)
         { return new TextBlock { Text = value, FontSize = size, Foreground = color, FontWeight = weight, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap }; }
         public static TextBlock Text(string value, double size) { return Text(value, size, Ink, FontWeights.Normal); }
+        public static TextBlock Text(string value, double size, Brush color) { return Text(value, size, color, FontWeights.Normal); }
         public static Button Button(string text, Brush background, Brush foreground, double width)
         {
             var button = new Button
@@ -334,6 +335,10 @@ namespace MeetingDesk
             toggle.Template = template; return toggle;
         }
         public static Button SecondaryButton(string text, double width) { return Button(text, Brushes.White, Ink, width); }
+        public static Button SecondaryButton(string text, RoutedEventHandler click = null) { var b = Button(text, Brushes.White, Ink, double.NaN); if (click != null) b.Click += click; return b; }
+        public static Button PrimaryButton(string text, RoutedEventHandler click = null) { var b = Button(text, Blue, Brushes.White, double.NaN); if (click != null) b.Click += click; return b; }
+        public static void Add(this UIElementCollection children, UIElement element, int row, int column)
+        { Grid.SetRow(element, row); Grid.SetColumn(element, column); children.Add(element); }
         public static Border Card(UIElement child)
         { return new Border { Background = Surface, BorderBrush = Border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Child = child }; }
         public static Border IconBadge(string glyph, Brush background, Brush foreground, double size)

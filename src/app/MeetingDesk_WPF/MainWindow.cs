@@ -15,6 +15,13 @@ namespace MeetingDesk
 {
   public sealed partial class MainWindow : Window
   {
+    private Calendar calendar;
+    private string calendarMode = "Week";
+    private Border agendaHost;
+    private TextBlock range;
+    private Button refreshCalendar, day, workWeek, week, month;
+    private Button[] viewButtons;
+
     private FrameworkElement BuildGoogleView()
     {
       bool signedIn = googleOAuth.IsSignedIn;
@@ -58,50 +65,15 @@ namespace MeetingDesk
       Border createCard = Ui.Card(create); Grid.SetColumn(createCard, 2); content.Children.Add(createCard);
       panel.Children.Add(content);
       panel.Children.Add(UpcomingPanel("Google Meet"));
-      joinButton.Click += (_, _) => JoinManual(code.Text, "Google Meet");
-      signIn.Click += (_, _) => ToggleGoogleSignIn();
-      sync.Click += async (_, _) => await SyncGoogleAsync();
-      string createdJoinUrl = "";
-      void updateCreatedJoinButtonState() => joinCreated.IsEnabled = googleOAuth.IsSignedIn && !String.IsNullOrWhiteSpace(createdJoinUrl);
-      void updateGoogleHeaderState()
-      {
-        bool currentlySignedIn = googleOAuth.IsSignedIn;
-        signIn.Content = currentlySignedIn ? "Sign out" : "Sign in with Google";
-        signIn.Background = currentlySignedIn ? Ui.Brush("#475569") : Ui.Meet;
-        signIn.Foreground = currentlySignedIn ? Brushes.White : Ui.Ink;
-        signIn.BorderBrush = currentlySignedIn ? Ui.Brush("#475569") : Ui.Meet;
-        signIn.Width = currentlySignedIn ? 92 : 156;
-        sync.Visibility = currentlySignedIn ? Visibility.Visible : Visibility.Collapsed;
-        createButton.IsEnabled = currentlySignedIn;
-        createHelp.Text = currentlySignedIn ? "Creates a Meet event now in your Google Calendar." : "Connect Google to create Meet links and synchronize Calendar.";
-        UpdateHeader();
-      }
-      createButton.Click += async (_, _) =>
-      {
-        try
-        {
-          var created = await googleOAuth.CreateMeetingAsync(new MeetingItem { Title = title.Text, Platform = "Google Meet", Duration = 30 });
-          store.AddOrUpdate(created);
-          store.Save();
-          createdJoinUrl = created.ConferenceUrl ?? "";
-          updateCreatedJoinButtonState();
-          updateGoogleHeaderState();
-          ShowInfoDialog("Meeting created", string.IsNullOrWhiteSpace(createdJoinUrl) ? $"Created {created.Title}" : $"Created {created.Title}{Environment.NewLine}{createdJoinUrl}");
-        }
-        catch (Exception ex) { ShowInfoDialog("Could not create meeting", ex.Message); }
-      };
-      joinCreated.Click += (_, _) =>
-      {
-        if (!String.IsNullOrWhiteSpace(createdJoinUrl)) JoinManual(createdJoinUrl, "Google Meet");
-        else ShowInfoDialog("Join created", "Create a meeting first, then Join created will open its Meet link.");
-      };
       Func<MeetingItem, Task<MeetingItem>>? remoteCreate = signedIn ? new Func<MeetingItem, Task<MeetingItem>>(googleOAuth.CreateMeetingAsync) : null;
       Func<Task>? remoteRefresh = signedIn ? new Func<Task>(SyncGoogleAsync) : null;
-
-      autoJoin.Click += (_, _) => {
-        var m = store.Meetings.FirstOrDefault(m => m.Platform == "Google Meet" && m.ConferenceUrl != null);
-        if (m != null) JoinMeeting(m);
-      };
+      GoogleMeetViewHandlers handlers = new() { signIn = signIn, sync = sync, meetCode = code, meetTitle = title, createButton = createButton, joinCreated = joinCreated, createHelp = createHelp, createdJoinUrl = "", remoteCreate = remoteCreate, remoteRefresh = remoteRefresh, owner = this };
+      joinButton.Click += handlers.JoinMeetCode;
+      signIn.Click += (_, _) => handlers.DisconnectGoogleMeetAsync();
+      sync.Click += (_, _) => handlers.SyncGoogleNowAsync();
+      createButton.Click += (_, _) => handlers.CreateGoogleMeetAsync();
+      joinCreated.Click += handlers.JoinGoogle;
+      autoJoin.Click += handlers.ManageGoogleAuto;
       return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
@@ -110,40 +82,33 @@ namespace MeetingDesk
       DockPanel root = new();
       DockPanel toolbar = new() { Margin = new Thickness(0, 0, 0, 14) }; DockPanel.SetDock(toolbar, Dock.Top);
       StackPanel views = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-      Button day = Ui.SecondaryButton("Day", 58), workWeek = Ui.SecondaryButton("Work week", 100), week = Ui.Button("Week", Ui.Surface, Ui.Ink, 62), month = Ui.SecondaryButton("Month", 72);
-      Button[] viewButtons = { day, workWeek, week, month };
-      string? calendarMode = null;
-      Action? refreshAgenda = null;
-      Action<Button> selectView = selected => { calendarMode = selected.Content.ToString() ?? "Week"; foreach (Button b in viewButtons) b.Background = b == selected ? Ui.Surface : Brushes.White; if (refreshAgenda != null) refreshAgenda(); };
-      selectView(week); views.Children.Add(day); views.Children.Add(workWeek); views.Children.Add(week); views.Children.Add(month); DockPanel.SetDock(views, Dock.Right); toolbar.Children.Add(views);
+      day = Ui.SecondaryButton("Day", 58); workWeek = Ui.SecondaryButton("Work week", 100); week = Ui.Button("Week", Ui.Surface, Ui.Ink, 62); month = Ui.SecondaryButton("Month", 72);
+      viewButtons = new[] { day, workWeek, week, month };
+      views.Children.Add(day); views.Children.Add(workWeek); views.Children.Add(week); views.Children.Add(month); DockPanel.SetDock(views, Dock.Right); toolbar.Children.Add(views);
       StackPanel navigation = new() { Orientation = Orientation.Horizontal };
       Button today = Ui.SecondaryButton("Today", 66), previous = Ui.IconButton("\uE72B", Brushes.White, Ui.Ink, 38, "Previous period"), next = Ui.IconButton("\uE72A", Brushes.White, Ui.Ink, 38, "Next period");
-      Button refreshCalendar = Ui.IconButton("\uE72C", Brushes.White, Ui.Ink, 38, "Refresh calendar"); previous.Margin = new Thickness(8, 0, 0, 0); next.Margin = new Thickness(4, 0, 0, 0); refreshCalendar.Margin = new Thickness(10, 0, 0, 0);
+      refreshCalendar = Ui.IconButton("\uE72C", Brushes.White, Ui.Ink, 38, "Refresh calendar"); previous.Margin = new Thickness(8, 0, 0, 0); next.Margin = new Thickness(4, 0, 0, 0); refreshCalendar.Margin = new Thickness(10, 0, 0, 0);
       navigation.Children.Add(today); navigation.Children.Add(previous); navigation.Children.Add(next);
-      DateTime weekStart = StartOfWeek(DateTime.Today); TextBlock range = Ui.Text(weekStart.ToString("MMM d") + " – " + weekStart.AddDays(6).ToString("d, yyyy"), 20, Ui.Ink, FontWeights.SemiBold); range.Margin = new Thickness(18, 0, 0, 0);
+      DateTime weekStart = StartOfWeek(DateTime.Today); range = Ui.Text(weekStart.ToString("MMM d") + " – " + weekStart.AddDays(6).ToString("d, yyyy"), 20, Ui.Ink, FontWeights.SemiBold); range.Margin = new Thickness(18, 0, 0, 0);
       navigation.Children.Add(range); navigation.Children.Add(refreshCalendar); toolbar.Children.Add(navigation); root.Children.Add(toolbar);
       Grid body = new();
       body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) }); body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) }); body.ColumnDefinitions.Add(new ColumnDefinition());
-      StackPanel left = new(); Calendar calendar = new Calendar { DisplayMode = CalendarMode.Month, SelectionMode = CalendarSelectionMode.SingleDate, SelectedDate = DateTime.Today, BorderThickness = new Thickness(0) }; left.Children.Add(calendar);
+      StackPanel left = new(); calendar = new Calendar { DisplayMode = CalendarMode.Month, SelectionMode = CalendarSelectionMode.SingleDate, SelectedDate = DateTime.Today, BorderThickness = new Thickness(0) }; left.Children.Add(calendar);
       left.Children.Add(Ui.Text("Platforms", 12, Ui.Ink, FontWeights.Normal)); left.Children.Add(Ui.PlatformDot("Zoom", Ui.Blue)); left.Children.Add(Ui.PlatformDot("Teams", Ui.Teams)); left.Children.Add(Ui.PlatformDot("Google Meet", Ui.Meet));
       Border leftCard = Ui.Card(left); Grid.SetColumn(leftCard, 0); body.Children.Add(leftCard);
-      Border agendaHost = new Border { Background = Brushes.White, BorderBrush = Ui.Border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(14) };
+      agendaHost = new Border { Background = Brushes.White, BorderBrush = Ui.Border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(14) };
       Grid.SetColumn(agendaHost, 2); body.Children.Add(agendaHost);
-      calendarMode = "Week"; refreshAgenda = () => {
-        agendaHost.Child = calendarMode switch {
-          "Day" => BuildWeekAgenda(TimeProcessor.CurrentSelectedDate(calendar).Date, 1), "Work week" => BuildWeekAgenda(StartOfWeek(TimeProcessor.CurrentSelectedDate(calendar).Date), 5), "Month" => BuildMonthAgenda(TimeProcessor.CurrentSelectedDate(calendar)), _ => BuildWeekAgenda(StartOfWeek(TimeProcessor.CurrentSelectedDate(calendar).Date), 7)
-        };
-      };
-      refreshAgenda();
-      calendar.SelectedDatesChanged += (_, _) => refreshAgenda();
-      today.Click += (_, _) => { calendar.SelectedDate = DateTime.Today; DateTime w = StartOfWeek(DateTime.Today); range.Text = w.ToString("MMM d") + " – " + w.AddDays(6).ToString("d, yyyy"); };
-      previous.Click += (_, _) => { calendar.SelectedDate = calendarMode == "Month" ? calendar.SelectedDate!.Value.AddMonths(-1) : calendar.SelectedDate!.Value.AddDays(calendarMode == "Day" ? -1 : -7); range.Text = calendar.SelectedDate.Value.ToString("MMM yyyy"); };
-      next.Click += (_, _) => { calendar.SelectedDate = calendarMode == "Month" ? calendar.SelectedDate!.Value.AddMonths(1) : calendar.SelectedDate!.Value.AddDays(calendarMode == "Day" ? 1 : 7); range.Text = calendar.SelectedDate.Value.ToString("MMM yyyy"); };
-      refreshCalendar.Click += (_, _) => { _ = SyncGoogleAsync(); };
-      day.Click += (_, _) => selectView(day);
-      workWeek.Click += (_, _) => selectView(workWeek);
-      week.Click += (_, _) => selectView(week);
-      month.Click += (_, _) => selectView(month);
+      SelectCalendarView(calendarMode == "Day" ? day : calendarMode == "Work week" ? workWeek : calendarMode == "Month" ? month : week, viewButtons);
+      RefreshAgenda();
+      calendar.SelectedDatesChanged += CalendarSelectionChanged;
+      today.Click += CalendarTodayClick;
+      previous.Click += CalendarPreviousClick;
+      next.Click += CalendarNextClick;
+      refreshCalendar.Click += (_, _) => RefreshCalendarAsync();
+      day.Click += DayViewClick;
+      workWeek.Click += WorkWeekViewClick;
+      week.Click += WeekViewClick;
+      month.Click += MonthViewClick;
       root.Children.Add(body);
       return root;
     }
@@ -198,6 +163,13 @@ namespace MeetingDesk
       return panel;
     }
 
+    private void ShowMeetingDetails(MeetingItem meeting, DateTime occurrence)
+    {
+      string text = meeting.Title + Environment.NewLine + meeting.Platform + " · " + occurrence.ToString("dddd, MMMM d  HH:mm") + " · " + meeting.DurationText;
+      if (string.IsNullOrWhiteSpace(meeting.JoinUrl)) { MessageBox.Show(this, text + Environment.NewLine + Environment.NewLine + "This meeting has no join link yet.", "Meeting", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+      if (MessageBox.Show(this, text + Environment.NewLine + meeting.JoinUrl + Environment.NewLine + Environment.NewLine + "Join this meeting now?", "Meeting", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) OpenMeeting(meeting.JoinUrl);
+    }
+
     private FrameworkElement BuildSchedulerView()
     {
       DockPanel panel = new();
@@ -209,7 +181,7 @@ namespace MeetingDesk
       DockPanel toolbar = new() { Margin = new Thickness(0, 0, 0, 16) };
       DockPanel.SetDock(toolbar, Dock.Top);
       StackPanel actions = new() { Orientation = Orientation.Horizontal };
-      Button refresh = Ui.IconButton("\uE72C", Brushes.White, Ui.Ink, 42, "Refresh meetings");
+      refresh = Ui.IconButton("\uE72C", Brushes.White, Ui.Ink, 42, "Refresh meetings");
       Button edit = Ui.ButtonWithIcon("\uE787", "Edit", Brushes.White, Ui.Blue, 82);
       edit.Margin = new Thickness(10, 0, 0, 0);
       Button delete = Ui.ButtonWithIcon("\uE74D", "Delete", Brushes.White, Ui.Red, 92);
@@ -226,51 +198,12 @@ namespace MeetingDesk
       heading.Children.Add(Ui.Text("Meetings MeetingDesk reminds you about or joins for you.", 13, Ui.Muted, FontWeights.Normal));
       toolbar.Children.Add(heading);
       panel.Children.Add(toolbar);
-      DataGrid table = CreateDataGrid(store.Meetings.OrderBy(m => m.Start).ToList(), false);
+      table = CreateDataGrid(store.Meetings.OrderBy(m => m.Start).ToList(), false);
       panel.Children.Add(table);
-      add.Click += async (_, _) =>
-      {
-        MeetingItem next = new()
-        {
-          Title = "New Meeting",
-          Platform = LauncherWebView.CoreWebView2 == null ? "Zoom" : "Google Meet",
-          Start = DateTime.Now.AddHours(1),
-          Duration = 30
-        };
-        if (NewMeetingDialog(ref next))
-        {
-          if (next.Platform == "Google Meet")
-          {
-            try
-            {
-              store.AddOrUpdate(await googleOAuth.CreateMeetingAsync(next));
-              store.Save();
-              if (googleOAuth.IsSignedIn)
-              {
-                ShowInfoDialog("Meeting created", $"Created {next.Title} on Google Calendar.");
-              }
-            }
-            catch (Exception ex)
-            {
-              ShowInfoDialog("Google Calendar was not synced", ex.Message);
-            }
-          }
-          else if (next.Platform == "Zoom")
-          {
-            store.AddOrUpdate(next);
-            store.Save();
-          }
-          else
-          {
-            store.AddOrUpdate(next);
-            store.Save();
-            ShowInfoDialog("Microsoft Teams selected", $"Created {next.Title}. Microsoft sign-in is not configured in this app yet, so it was saved locally without a Teams join link. To connect Teams: add a Microsoft app registration, sign in with Microsoft, then create Teams meetings through Microsoft Graph.");
-          }
-        }
-      };
-      refresh.Click += (_, _) => table.ItemsSource = store.Meetings.OrderBy(m => m.Start).ToList();
-      edit.Click += (_, _) => EditSelected(table);
-      delete.Click += (_, _) => DeleteSelected(table);
+      add.Click += Zoom_Click;
+      refresh.Click += (_, _) => RefreshMeetingsAsync();
+      edit.Click += (_, _) => EditSelectedMeetingAsync();
+      delete.Click += Delete_Click;
       return panel;
     }
   }
