@@ -569,6 +569,5 @@ namespace MeetingDesk
                 return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
-
     }
 }
