@@ -16,9 +16,10 @@ public sealed partial class MainWindow : Window
         var upcoming = await zoomOAuth.GetUpcomingMeetingsAsync();
         var past = await zoomOAuth.GetPastMeetingsAsync();
         IList<MeetingItem> webinars = new List<MeetingItem>();
+        bool keepWebinars = false;
         if (zoomOAuth.HasGrantedScope("webinar:read:list_webinars"))
         {
-            try { webinars = await zoomOAuth.GetWebinarsAsync(); } catch { webinars = new List<MeetingItem>(); }
+            try { webinars = await zoomOAuth.GetWebinarsAsync(); } catch { webinars = new List<MeetingItem>(); keepWebinars = true; }
         }
         var old = store.Meetings.Where(m => m.Platform == "Zoom" && !string.IsNullOrWhiteSpace(m.ProviderId))
             .GroupBy(m => m.ProviderId!).ToDictionary(g => g.Key, g => g.First());
@@ -29,7 +30,7 @@ public sealed partial class MainWindow : Window
             fresh.LastReminderOccurrenceKey = previous.LastReminderOccurrenceKey;
             fresh.LastAutoJoinOccurrenceKey = previous.LastAutoJoinOccurrenceKey;
         }
-        store.Meetings.RemoveAll(m => m.Source == "Zoom account" || m.Source == "Zoom history" || m.Source == "Zoom webinar");
+        store.Meetings.RemoveAll(m => m.Source == "Zoom account" || m.Source == "Zoom history" || (m.Source == "Zoom webinar" && !keepWebinars));
         store.Meetings.AddRange(upcoming);
         store.Meetings.AddRange(past);
         store.Meetings.AddRange(webinars);

@@ -82,6 +82,29 @@ namespace MeetingDesk.Tests
         }
 
         [Fact]
+        public void AppStoreSavesAMeetingWithoutEndDateInAZoneAheadOfUtc()
+        {
+            File.Delete(Path.Combine(TestProfile.AppData, "state.json"));
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var store = new AppStore();
+                store.Meetings.Add(new MeetingItem { Title = "Review", Start = new DateTime(2026, 2, 3, 9, 15, 0) });
+                store.Save();
+                MeetingItem meeting = Assert.Single(new AppStore().Meetings);
+                Assert.Equal("Review", meeting.Title);
+                Assert.False(meeting.RepeatEndDate > DateTime.MinValue);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public void UnreadableStateFileGivesAnEmptyStoreWithDefaultSettings()
         {
             File.WriteAllText(Path.Combine(TestProfile.AppData, "state.json"), "{ not json");

@@ -77,7 +77,8 @@ namespace MeetingDesk
         // Recurrence
         [DataMember] public int RepeatInterval { get; set; }             // every N days/weeks/months
         [DataMember] public int RepeatCount { get; set; }               // number of occurrences to repeat
-        [DataMember] public DateTime RepeatEndDate { get; set; }        // optional end date (inclusive)
+        [DataMember] public DateTime RepeatEndDate { get { return repeatEndDate; } set { repeatEndDate = value == DateTime.MinValue ? DateTime.SpecifyKind(value, DateTimeKind.Utc) : value; } }        // optional end date (inclusive); "none" (MinValue) is kept as UTC so the JSON serializer need not shift it below MinValue
+        private DateTime repeatEndDate;
         [DataMember] public string LastReminderOccurrenceKey { get; set; }
         [DataMember] public string LastAutoJoinOccurrenceKey { get; set; }
         [DataMember] public string ProviderId { get; set; }
