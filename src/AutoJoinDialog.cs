@@ -59,7 +59,7 @@ namespace MeetingDesk
 
             StackPanel body = new StackPanel { Margin = new Thickness(24) };
             StackPanel title = new StackPanel { Orientation = Orientation.Horizontal };
-            title.Children.Add(Ui.IconBadge("\uE945", Accent(), AccentForeground(), 42));
+            title.Children.Add(Ui.IconBadge(Ui.Icons.Lightning, Accent(), AccentForeground(), 42));
             StackPanel titleText = new StackPanel { Margin = new Thickness(12, 0, 0, 0) };
             titleText.Children.Add(Ui.Text("Auto join a meeting", 22, Ui.Ink, FontWeights.SemiBold));
             TextBlock prompt = Ui.Text("MeetingDesk opens the meeting for you at its start time. Keep the app running — minimised is fine.", 12, Ui.Muted, FontWeights.Normal);
@@ -69,7 +69,7 @@ namespace MeetingDesk
             body.Children.Add(title);
 
             DockPanel listHeader = new DockPanel { Margin = new Thickness(0, 20, 0, 8) };
-            Button refresh = Ui.ButtonWithIcon("\uE72C", "Refresh", Brushes.White, Ui.Ink, 98);
+            Button refresh = Ui.ButtonWithIcon(Ui.Icons.Refresh, "Refresh", Brushes.White, Ui.Ink, 98);
             DockPanel.SetDock(refresh, Dock.Right);
             listHeader.Children.Add(refresh);
             listHeader.Children.Add(Ui.Text("Your upcoming meetings", 13, Ui.Ink, FontWeights.SemiBold));
@@ -287,7 +287,7 @@ namespace MeetingDesk
             root.Children.Add(footer);
 
             StackPanel body = new StackPanel { Margin = new Thickness(28, 24, 28, 18) };
-            body.Children.Add(Ui.IconBadge("\uE945", accent, accentFore, 44));
+            body.Children.Add(Ui.IconBadge(Ui.Icons.Lightning, accent, accentFore, 44));
             TextBlock titleText = Ui.Text(meeting.Title, 21, Ui.Ink, FontWeights.SemiBold);
             titleText.Margin = new Thickness(0, 15, 0, 5);
             body.Children.Add(titleText);
@@ -357,7 +357,7 @@ namespace MeetingDesk
             root.Children.Add(footer);
 
             StackPanel body = new StackPanel { Margin = new Thickness(28, 24, 28, 18) };
-            body.Children.Add(Ui.IconBadge("\uE823", accent, accentFore, 42));
+            body.Children.Add(Ui.IconBadge(Ui.Icons.Clock, accent, accentFore, 42));
             TextBlock titleText = Ui.Text(meeting.Title, 21, Ui.Ink, FontWeights.SemiBold);
             titleText.Margin = new Thickness(0, 14, 0, 5);
             body.Children.Add(titleText);

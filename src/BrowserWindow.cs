@@ -46,10 +46,10 @@ namespace MeetingDesk
             var toolbarGrid = new DockPanel();
 
             var nav = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            backButton = Ui.IconButton("\uE72B", Brushes.White, navigationForeground, 36, "Back");
-            forwardButton = Ui.IconButton("\uE72A", Brushes.White, navigationForeground, 36, "Forward");
-            var refreshButton = Ui.IconButton("\uE72C", Brushes.White, navigationForeground, 36, "Refresh");
-            var homeButton = Ui.ButtonWithIcon("\uE80F", homeLabel, Brushes.White, navigationForeground, 118);
+            backButton = Ui.IconButton(Ui.Icons.Back, Brushes.White, navigationForeground, 36, "Back");
+            forwardButton = Ui.IconButton(Ui.Icons.Forward, Brushes.White, navigationForeground, 36, "Forward");
+            var refreshButton = Ui.IconButton(Ui.Icons.Refresh, Brushes.White, navigationForeground, 36, "Refresh");
+            var homeButton = Ui.ButtonWithIcon(Ui.Icons.Home, homeLabel, Brushes.White, navigationForeground, 118);
             backButton.Margin = new Thickness(0, 0, 6, 0);
             forwardButton.Margin = new Thickness(0, 0, 6, 0);
             refreshButton.Margin = new Thickness(0, 0, 10, 0);
@@ -102,12 +102,12 @@ namespace MeetingDesk
             Uri uri;
             string host = Uri.TryCreate(url, UriKind.Absolute, out uri) ? uri.Host.ToLowerInvariant() : "";
             if (host.Contains("zoom.us"))
-                return new BrowserWindow(owner, url, requestedTitle, requestedTitle, "Zoom home", "https://zoom.us/", "\uE714", Ui.Blue, Brushes.White, Ui.Blue);
+                return new BrowserWindow(owner, url, requestedTitle, requestedTitle, "Zoom home", "https://zoom.us/", Ui.Icons.Video, Ui.Blue, Brushes.White, Ui.Blue);
             if (host.Contains("teams.microsoft.com") || host.Contains("microsoftonline.com"))
-                return new BrowserWindow(owner, url, requestedTitle, requestedTitle, "Teams home", "https://teams.microsoft.com/v2/", "\uE716", Ui.Teams, Brushes.White, Ui.Teams);
+                return new BrowserWindow(owner, url, requestedTitle, requestedTitle, "Teams home", "https://teams.microsoft.com/v2/", Ui.Icons.People, Ui.Teams, Brushes.White, Ui.Teams);
             if (host.Contains("meet.google.com") || host.Contains("accounts.google.com"))
-                return new BrowserWindow(owner, url, requestedTitle, requestedTitle, "Meet home", "https://meet.google.com/", "\uE714", Ui.Meet, Ui.Ink, Ui.MeetDark);
-            return new BrowserWindow(owner, url, requestedTitle, requestedTitle, "Home", url, "\uE71B", Ui.Ink, Brushes.White, Ui.Ink);
+                return new BrowserWindow(owner, url, requestedTitle, requestedTitle, "Meet home", "https://meet.google.com/", Ui.Icons.Video, Ui.Meet, Ui.Ink, Ui.MeetDark);
+            return new BrowserWindow(owner, url, requestedTitle, requestedTitle, "Home", url, Ui.Icons.Link, Ui.Ink, Brushes.White, Ui.Ink);
         }
 
         private async void BrowserWindowLoaded(object sender, RoutedEventArgs e)

@@ -31,10 +31,10 @@ namespace MeetingDesk
       Button sync = Ui.SecondaryButton("Sync", 72);
       sync.Margin = new Thickness(0, 0, 8, 0);
       sync.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
-      Button autoJoin = Ui.ButtonWithIcon("\uE945", "Auto join", Brushes.White, Ui.MeetDark, 118);
+      Button autoJoin = Ui.ButtonWithIcon(Ui.Icons.Lightning, "Auto join", Brushes.White, Ui.MeetDark, 118);
       signIn.Margin = new Thickness(10, 0, 0, 0); DockPanel.SetDock(signIn, Dock.Right); DockPanel.SetDock(sync, Dock.Right); DockPanel.SetDock(autoJoin, Dock.Right);
       header.Children.Add(signIn); header.Children.Add(sync); header.Children.Add(autoJoin);
-      header.Children.Add(Ui.Header("\uE714", Ui.Meet, Ui.Ink, "Google Meet", signedIn ? "Signed in as " + googleOAuth.DisplayName : "Not signed in to Google"));
+      header.Children.Add(Ui.Header(Ui.Icons.Video, Ui.Meet, Ui.Ink, "Google Meet", signedIn ? "Signed in as " + googleOAuth.DisplayName : "Not signed in to Google"));
       panel.Children.Add(header);
 
       Grid content = new() { Margin = new Thickness(0, 20, 0, 16) };
@@ -86,8 +86,8 @@ namespace MeetingDesk
       viewButtons = new[] { day, workWeek, week, month };
       views.Children.Add(day); views.Children.Add(workWeek); views.Children.Add(week); views.Children.Add(month); DockPanel.SetDock(views, Dock.Right); toolbar.Children.Add(views);
       StackPanel navigation = new() { Orientation = Orientation.Horizontal };
-      Button today = Ui.SecondaryButton("Today", 66), previous = Ui.IconButton("\uE72B", Brushes.White, Ui.Ink, 38, "Previous period"), next = Ui.IconButton("\uE72A", Brushes.White, Ui.Ink, 38, "Next period");
-      refreshCalendar = Ui.IconButton("\uE72C", Brushes.White, Ui.Ink, 38, "Refresh calendar"); previous.Margin = new Thickness(8, 0, 0, 0); next.Margin = new Thickness(4, 0, 0, 0); refreshCalendar.Margin = new Thickness(10, 0, 0, 0);
+      Button today = Ui.SecondaryButton("Today", 66), previous = Ui.IconButton(Ui.Icons.Back, Brushes.White, Ui.Ink, 38, "Previous period"), next = Ui.IconButton(Ui.Icons.Forward, Brushes.White, Ui.Ink, 38, "Next period");
+      refreshCalendar = Ui.IconButton(Ui.Icons.Refresh, Brushes.White, Ui.Ink, 38, "Refresh calendar"); previous.Margin = new Thickness(8, 0, 0, 0); next.Margin = new Thickness(4, 0, 0, 0); refreshCalendar.Margin = new Thickness(10, 0, 0, 0);
       navigation.Children.Add(today); navigation.Children.Add(previous); navigation.Children.Add(next);
       DateTime weekStart = StartOfWeek(DateTime.Today); range = Ui.Text(weekStart.ToString("MMM d") + " – " + weekStart.AddDays(6).ToString("d, yyyy"), 20, Ui.Ink, FontWeights.SemiBold); range.Margin = new Thickness(18, 0, 0, 0);
       navigation.Children.Add(range); navigation.Children.Add(refreshCalendar); toolbar.Children.Add(navigation); root.Children.Add(toolbar);
@@ -181,12 +181,12 @@ namespace MeetingDesk
       DockPanel toolbar = new() { Margin = new Thickness(0, 0, 0, 16) };
       DockPanel.SetDock(toolbar, Dock.Top);
       StackPanel actions = new() { Orientation = Orientation.Horizontal };
-      refresh = Ui.IconButton("\uE72C", Brushes.White, Ui.Ink, 42, "Refresh meetings");
-      Button edit = Ui.ButtonWithIcon("\uE787", "Edit", Brushes.White, Ui.Blue, 82);
+      refresh = Ui.IconButton(Ui.Icons.Refresh, Brushes.White, Ui.Ink, 42, "Refresh meetings");
+      Button edit = Ui.ButtonWithIcon(Ui.Icons.Calendar, "Edit", Brushes.White, Ui.Blue, 82);
       edit.Margin = new Thickness(10, 0, 0, 0);
-      Button delete = Ui.ButtonWithIcon("\uE74D", "Delete", Brushes.White, Ui.Red, 92);
+      Button delete = Ui.ButtonWithIcon(Ui.Icons.Delete, "Delete", Brushes.White, Ui.Red, 92);
       delete.Margin = new Thickness(10, 0, 10, 0);
-      Button add = Ui.ButtonWithIcon("\uE710", "Add meeting", Ui.Blue, Brushes.White, 136);
+      Button add = Ui.ButtonWithIcon(Ui.Icons.Add, "Add meeting", Ui.Blue, Brushes.White, 136);
       actions.Children.Add(refresh);
       actions.Children.Add(edit);
       actions.Children.Add(delete);

@@ -85,7 +85,7 @@ namespace MeetingDesk
         {
             DockPanel side = new DockPanel();
             StackPanel brand = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(20, 18, 14, 18) };
-            brand.Children.Add(Ui.IconBadge("\uE714", Ui.Ink, System.Windows.Media.Brushes.White, 34));
+            brand.Children.Add(Ui.IconBadge(Ui.Icons.Video, Ui.Ink, System.Windows.Media.Brushes.White, 34));
             StackPanel titles = new StackPanel { Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
             titles.Children.Add(Ui.Text("MeetingDesk", 15, Ui.Ink, System.Windows.FontWeights.SemiBold));
             titles.Children.Add(Ui.Text("Zoom · Teams · Meet", 11, Ui.Muted));
@@ -95,15 +95,15 @@ namespace MeetingDesk
             ScrollViewer nav = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             StackPanel navPanel = new StackPanel { Margin = new Thickness(12, 0, 12, 0) };
             navPanel.Children.Add(SideLabel("MEETINGS"));
-            navPanel.Children.Add(NavButton("Zoom", "\uE714", Ui.Blue));
-            navPanel.Children.Add(NavButton("Teams", "\uE716", Ui.Teams));
-            navPanel.Children.Add(NavButton("Google Meet", "\uE714", Ui.Meet));
+            navPanel.Children.Add(NavButton("Zoom", Ui.Icons.Video, Ui.Blue));
+            navPanel.Children.Add(NavButton("Teams", Ui.Icons.People, Ui.Teams));
+            navPanel.Children.Add(NavButton("Google Meet", Ui.Icons.Video, Ui.Meet));
             navPanel.Children.Add(SideLabel("PLAN"));
-            navPanel.Children.Add(NavButton("Calendar", "\uE787", Ui.Brush("#D97706")));
-            navPanel.Children.Add(NavButton("Scheduler", "\uE823", Ui.Brush("#0F766E")));
+            navPanel.Children.Add(NavButton("Calendar", Ui.Icons.Calendar, Ui.Brush("#D97706")));
+            navPanel.Children.Add(NavButton("Scheduler", Ui.Icons.Clock, Ui.Brush("#0F766E")));
             // Settings is intentionally placed in the scrollable navigation area.
             // On smaller windows, it must remain reachable without covering lower menu items.
-            navPanel.Children.Add(NavButton("Settings", "\uE713", Ui.Brush("#475569")));
+            navPanel.Children.Add(NavButton("Settings", Ui.Icons.Settings, Ui.Brush("#475569")));
             nav.Content = navPanel;
             side.Children.Add(nav);
             return new Border { Width = 232, Background = System.Windows.Media.Brushes.White, BorderBrush = Ui.Border, BorderThickness = new Thickness(0, 0, 1, 0), Child = side };
@@ -188,16 +188,16 @@ namespace MeetingDesk
             header.Children.Add(signIn);
             header.Children.Add(sync);
             string subtitle = signedIn ? "Signed in as " + zoomOAuth.DisplayName + " · Meeting status: Idle" : "Not signed in to Zoom · Meeting status: Idle";
-            header.Children.Add(Ui.Header("\uE714", Ui.Blue, "Zoom Workplace", subtitle));
+            header.Children.Add(Ui.Header(Ui.Icons.Video, Ui.Blue, "Zoom Workplace", subtitle));
             stack.Children.Add(header);
 
             Grid actions = new Grid { Margin = new Thickness(0, 20, 0, 14) };
             for (int i = 0; i < 5; i++) actions.ColumnDefinitions.Add(new ColumnDefinition());
-            Button newMeeting = ActionTile("\uE714", "New meeting", "Start instantly", Ui.Blue, true);
-            Button join = ActionTile("\uE710", "Join", "With ID or invite link", Ui.Blue);
-            Button schedule = ActionTile("\uE787", "Schedule", "Plan a meeting", Ui.Blue);
-            Button webinar = ActionTile("\uE902", "Webinar", "Host a Zoom webinar", Ui.Blue);
-            Button autoJoin = ActionTile("\uE945", "Auto join", "Join on time for you", Ui.Blue);
+            Button newMeeting = ActionTile(Ui.Icons.Video, "New meeting", "Start instantly", Ui.Blue, true);
+            Button join = ActionTile(Ui.Icons.Add, "Join", "With ID or invite link", Ui.Blue);
+            Button schedule = ActionTile(Ui.Icons.Calendar, "Schedule", "Plan a meeting", Ui.Blue);
+            Button webinar = ActionTile(Ui.Icons.Webinar, "Webinar", "Host a Zoom webinar", Ui.Blue);
+            Button autoJoin = ActionTile(Ui.Icons.Lightning, "Auto join", "Join on time for you", Ui.Blue);
             AddTile(actions, newMeeting, 0);
             AddTile(actions, join, 1);
             AddTile(actions, schedule, 2);
@@ -308,7 +308,7 @@ namespace MeetingDesk
             Button sync = Ui.SecondaryButton("Sync", 72);
             sync.Margin = new Thickness(0, 0, 8, 0);
             sync.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
-            Button autoJoin = Ui.ButtonWithIcon("\uE945", "Auto join", System.Windows.Media.Brushes.White, Ui.Teams, 118);
+            Button autoJoin = Ui.ButtonWithIcon(Ui.Icons.Lightning, "Auto join", System.Windows.Media.Brushes.White, Ui.Teams, 118);
             signIn.Margin = new Thickness(10, 0, 0, 0);
             DockPanel.SetDock(signIn, System.Windows.Controls.Dock.Right);
             DockPanel.SetDock(sync, System.Windows.Controls.Dock.Right);
@@ -316,7 +316,7 @@ namespace MeetingDesk
             header.Children.Add(signIn);
             header.Children.Add(sync);
             header.Children.Add(autoJoin);
-            header.Children.Add(Ui.Header("\uE716", Ui.Teams, "Microsoft Teams", signedIn ? "Signed in as " + microsoftOAuth.DisplayName : "Not signed in to Teams"));
+            header.Children.Add(Ui.Header(Ui.Icons.People, Ui.Teams, "Microsoft Teams", signedIn ? "Signed in as " + microsoftOAuth.DisplayName : "Not signed in to Teams"));
             stack.Children.Add(header);
             StackPanel create = new StackPanel();
             create.Children.Add(Ui.Text("Create a meeting", 16, Ui.Ink, System.Windows.FontWeights.SemiBold));
@@ -348,7 +348,7 @@ namespace MeetingDesk
             createCard.Margin = new Thickness(0, 20, 0, 16);
             stack.Children.Add(createCard);
             StackPanel web = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-            web.Children.Add(Ui.IconBadge("\uE716", Ui.Brush("#F1EEFF"), Ui.Teams, 54));
+            web.Children.Add(Ui.IconBadge(Ui.Icons.People, Ui.Brush("#F1EEFF"), Ui.Teams, 54));
             TextBlock title = Ui.Text("Microsoft Teams workspace", 18, Ui.Ink, System.Windows.FontWeights.SemiBold);
             title.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             title.Margin = new Thickness(0, 12, 0, 5);
@@ -358,7 +358,7 @@ namespace MeetingDesk
             note.TextWrapping = System.Windows.TextWrapping.Wrap;
             note.Width = 520;
             web.Children.Add(note);
-            Button open = Ui.ButtonWithIcon("\uE716", "Open Teams", Ui.Teams, System.Windows.Media.Brushes.White, 130);
+            Button open = Ui.ButtonWithIcon(Ui.Icons.People, "Open Teams", Ui.Teams, System.Windows.Media.Brushes.White, 130);
             open.Margin = new Thickness(0, 14, 0, 0);
             open.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             web.Children.Add(open);
@@ -482,7 +482,7 @@ namespace MeetingDesk
             }
             else
             {
-                refresh = Ui.IconButton("\uE72C", System.Windows.Media.Brushes.White, Ui.Ink, 38, "Refresh calendar");
+                refresh = Ui.IconButton(Ui.Icons.Refresh, System.Windows.Media.Brushes.White, Ui.Ink, 38, "Refresh calendar");
                 refresh.Margin = new Thickness(8, 0, 0, 0);
                 refresh.Click += async (sender, e) => await RefreshCalendarAsync(normalized);
                 tools.Children.Add(refresh);
