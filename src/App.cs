@@ -25,7 +25,6 @@ namespace MeetingDesk
 {
     public static class App
     {
-        static System.Windows.Threading.DispatcherUnhandledExceptionEventHandler dp;
         [STAThread]
         public static void Main()
         {

@@ -138,7 +138,7 @@ namespace MeetingDesk
 
                 string prefilled = typed.Length == 0 ? "" : SelectedOrTypedLink();
                 string defaultTitle = typed.Length == 0 ? "" : platform + " meeting";
-                bool? createInProvider = typed.Length == 0 ? null : (bool?)false;
+                bool? createInProvider = typed.Length == 0 ? null : false;
                 ScheduleDialog dialog = new ScheduleDialog(this, platform, null, prefilled, true, createInProvider, passcodeBox == null ? "" : passcodeBox.Text.Trim(), defaultTitle);
                 if (dialog.ShowDialog() != true) return;
                 try

@@ -93,9 +93,9 @@ namespace MeetingDesk
             GoogleEvent created = OAuthSupport.Deserialize<GoogleEvent>(json) ?? new GoogleEvent();
             if (string.IsNullOrWhiteSpace(created.Id)) throw new InvalidOperationException("Google created the event but returned no event ID.");
             created = await WaitForGoogleMeetLinkAsync(created).ConfigureAwait(false);
-            MeetingItem created_item = ToMeetingItem(created);
-            created_item.AutoJoin = draft.AutoJoin;
-            return created_item;
+            MeetingItem createdItem = ToMeetingItem(created);
+            createdItem.AutoJoin = draft.AutoJoin;
+            return createdItem;
         }
         internal async Task<MeetingItem> UpdateMeetingAsync(MeetingItem meeting)
         {

@@ -179,7 +179,7 @@ namespace MeetingDesk
                                 } catch (Exception ex) { status.Foreground = Ui.Red; status.Text = "Zoom synchronization failed."; System.Windows.MessageBox.Show(this, ex.Message, "Zoom synchronization", MessageBoxButton.OK, MessageBoxImage.Error); }
                                 finally { sync.IsEnabled = true; }
                         };
-                        volume.Children.Add(ZoomSoftwarePanel(
+                        zoomPanels.Children.Add(ZoomSoftwarePanel(
                                 "Zoom meetings",
                                 "Open Zoom or the Zoom web portal, then paste the Zoom meeting link from your invitation.",
                                 status,
@@ -188,7 +188,7 @@ namespace MeetingDesk
                                 signIn,
                                 sync
                         ), 0, 0);
-                        volume.Children.Add(ZoomSoftwarePanel(
+                        zoomPanels.Children.Add(ZoomSoftwarePanel(
                                 "Create Zoom webinar",
                                 SeriesControlInfo.ForService("Zoom") + " Webinar visibility, Q&A, practice limits, and recording settings still belong to the licensed host.",
                                 null,

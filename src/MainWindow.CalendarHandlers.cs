@@ -10,7 +10,7 @@ namespace MeetingDesk
     {
         private sealed partial class GoogleMeetViewHandlers
         {
-            public async void DisconnectGoogleMeetAsync()
+            public async void ConnectGoogle()
             {
                 if (owner.googleOAuth.IsSignedIn)
                 {

@@ -65,11 +65,11 @@ namespace MeetingDesk
       Border createCard = Ui.Card(create); Grid.SetColumn(createCard, 2); content.Children.Add(createCard);
       panel.Children.Add(content);
       panel.Children.Add(UpcomingPanel("Google Meet"));
-      Func<MeetingItem, Task<MeetingItem>>? remoteCreate = signedIn ? new Func<MeetingItem, Task<MeetingItem>>(googleOAuth.CreateMeetingAsync) : null;
-      Func<Task>? remoteRefresh = signedIn ? new Func<Task>(SyncGoogleAsync) : null;
+      Func<MeetingItem, Task<MeetingItem>>? remoteCreate = signedIn ? googleOAuth.CreateMeetingAsync : null;
+      Func<Task>? remoteRefresh = signedIn ? SyncGoogleAsync : null;
       GoogleMeetViewHandlers handlers = new() { signIn = signIn, sync = sync, meetCode = code, meetTitle = title, createButton = createButton, joinCreated = joinCreated, createHelp = createHelp, createdJoinUrl = "", remoteCreate = remoteCreate, remoteRefresh = remoteRefresh, owner = this };
       joinButton.Click += handlers.JoinMeetCode;
-      signIn.Click += (_, _) => handlers.DisconnectGoogleMeetAsync();
+      signIn.Click += (_, _) => handlers.ConnectGoogle();
       sync.Click += (_, _) => handlers.SyncGoogleNowAsync();
       createButton.Click += (_, _) => handlers.CreateGoogleMeetAsync();
       joinCreated.Click += handlers.JoinGoogle;

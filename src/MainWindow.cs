@@ -29,7 +29,7 @@ namespace MeetingDesk
         private readonly DispatcherTimer automationTimer;
         private readonly ReminderNotifier reminderNotifier;
         private string currentView;
-        private Grid volume;
+        private Grid zoomPanels;
         private DataGrid table;
         private Button refresh;
         private Button upcoming;
@@ -246,13 +246,13 @@ namespace MeetingDesk
                 connectedCard.Margin = new Thickness(0, 0, 0, 14);
                 stack.Children.Add(connectedCard);
             }
-            Func<MeetingItem, Task<MeetingItem>> zoomRemoteCreate = zoomOAuth.IsSignedIn ? (Func<MeetingItem, Task<MeetingItem>>)zoomOAuth.CreateMeetingAsync : null;
-            Func<Task> zoomRefresh = zoomOAuth.IsSignedIn ? (Func<Task>)(async () => await SyncZoomMeetingsAsync()) : null;
-            volume = new Grid { Margin = new Thickness(0, 0, 0, 14) };
-            volume.ColumnDefinitions.Add(new ColumnDefinition());
-            volume.ColumnDefinitions.Add(new ColumnDefinition());
+            Func<MeetingItem, Task<MeetingItem>> zoomRemoteCreate = zoomOAuth.IsSignedIn ? zoomOAuth.CreateMeetingAsync : null;
+            Func<Task> zoomRefresh = zoomOAuth.IsSignedIn ? async () => await SyncZoomMeetingsAsync() : null;
+            zoomPanels = new Grid { Margin = new Thickness(0, 0, 0, 14) };
+            zoomPanels.ColumnDefinitions.Add(new ColumnDefinition());
+            zoomPanels.ColumnDefinitions.Add(new ColumnDefinition());
             ShowZoomPanels(zoomRemoteCreate, zoomRefresh);
-            stack.Children.Add(volume);
+            stack.Children.Add(zoomPanels);
             stack.Children.Add(MeetingTable("Zoom", true));
             scroll.Content = stack;
             panel.Children.Add(scroll);
@@ -367,8 +367,8 @@ namespace MeetingDesk
             stack.Children.Add(webCard);
             stack.Children.Add(UpcomingPanel("Microsoft Teams"));
             open.Click += (sender, e) => OpenInternalSite(TeamsWebUrl, "Microsoft Teams");
-            Func<MeetingItem, Task<MeetingItem>> remoteCreate = signedIn ? (Func<MeetingItem, Task<MeetingItem>>)microsoftOAuth.CreateMeetingAsync : null;
-            Func<Task> remoteRefresh = signedIn ? (Func<Task>)SyncMicrosoftAsync : null;
+            Func<MeetingItem, Task<MeetingItem>> remoteCreate = signedIn ? microsoftOAuth.CreateMeetingAsync : null;
+            Func<Task> remoteRefresh = signedIn ? SyncMicrosoftAsync : null;
             TeamsViewHandlers handlers = new TeamsViewHandlers
             {
                 signIn = signIn,

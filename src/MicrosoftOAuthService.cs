@@ -209,7 +209,7 @@ namespace MeetingDesk
         }
         private async Task<MicrosoftProfile> GetProfileCoreAsync(string access)
         {
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me");
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, GraphRoot + "/me");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access);
             HttpResponseMessage response = await http.SendAsync(request);
             string body = await response.Content.ReadAsStringAsync();

@@ -115,7 +115,7 @@ namespace MeetingDesk
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             string redirectUri = "http://127.0.0.1:" + port + redirectPath;
-            string authorizeUrl = "https://zoom.us/oauth/authorize?response_type=code&client_id=" + Uri.EscapeDataString(config.ClientId) + "&redirect_uri=" + Uri.EscapeDataString(redirectUri) + "&code_challenge=" + Uri.EscapeDataString(challenge) + "&code_challenge_method=S256&state=" + Uri.EscapeDataString(state);
+            string authorizeUrl = AuthorizeEndpoint + "?response_type=code&client_id=" + Uri.EscapeDataString(config.ClientId) + "&redirect_uri=" + Uri.EscapeDataString(redirectUri) + "&code_challenge=" + Uri.EscapeDataString(challenge) + "&code_challenge_method=S256&state=" + Uri.EscapeDataString(state);
             BrowserWindow browser = null;
             try
             {
