@@ -188,7 +188,7 @@ namespace MeetingDesk
                     if (state != null) { Meetings = state.Meetings ?? new List<MeetingItem>(); Settings = state.Settings ?? new AppSettingsData(); }
                 }
             }
-            catch { Meetings = new List<MeetingItem>(); Settings = new AppSettingsData(); }
+            catch { try { File.Copy(filePath, filePath + ".bak", true); } catch { } Meetings = new List<MeetingItem>(); Settings = new AppSettingsData(); }
         }
         public void Save()
         {

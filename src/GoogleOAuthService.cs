@@ -53,13 +53,14 @@ namespace MeetingDesk
                 Task completed = await Task.WhenAny(accept, Task.Delay(TimeSpan.FromMinutes(5))).ConfigureAwait(false);
                 if (completed != accept) throw new TimeoutException("Google sign-in timed out.");
                 string target;
+                Dictionary<string, string> query;
                 using (TcpClient client = await accept.ConfigureAwait(false))
                 using (NetworkStream stream = client.GetStream())
                 {
                     target = await OAuthSupport.ReadRequestTargetAsync(stream).ConfigureAwait(false);
-                    await OAuthSupport.WriteBrowserResponseAsync(stream, "Google").ConfigureAwait(false);
+                    query = OAuthSupport.ParseQuery(new Uri("http://127.0.0.1" + target).Query);
+                    await OAuthSupport.WriteBrowserResponseAsync(stream, "Google", query, state).ConfigureAwait(false);
                 }
-                var query = OAuthSupport.ParseQuery(new Uri("http://127.0.0.1" + target).Query);
                 if (!query.ContainsKey("state") || query["state"] != state) throw new InvalidOperationException("Google returned an invalid OAuth state.");
                 if (query.ContainsKey("error")) throw new InvalidOperationException("Google authorization failed: " + query["error"]);
                 if (!query.ContainsKey("code")) throw new InvalidOperationException("Google did not return an authorization code.");

@@ -119,7 +119,8 @@ namespace MeetingDesk
 
                 private async void RefreshCalendarsClick(object sender, RoutedEventArgs e)
                 {
-                        try { await SyncConnectedCalendarsAsync(); RefreshCurrent(); } catch { }
+                        try { await SyncConnectedCalendarsAsync(); RefreshCurrent(); }
+                        catch (Exception ex) { System.Windows.MessageBox.Show(this, ex.Message, "Refresh calendars", MessageBoxButton.OK, MessageBoxImage.Error); }
                 }
 
                 async Task SyncZoomInBackgroundAsync()

@@ -65,9 +65,9 @@ namespace MeetingDesk
         {
             var selected=calendar.SelectedDate ?? DateTime.Today;
             if(calendarMode=="Day"){agendaHost.Child=BuildWeekAgenda(selected,1);range.Text=selected.ToString("dddd, MMMM d, yyyy");return;}
-            if(calendarMode=="Work week"){var start=StartOfWeek(selected);agendaHost.Child=BuildWeekAgenda(start,5);range.Text=start.ToString("MMM d")+" – "+start.AddDays(4).ToString("d, yyyy");return;}
+            if(calendarMode=="Work week"){var start=StartOfWeek(selected);agendaHost.Child=BuildWeekAgenda(start,5);range.Text=start.ToString("MMM d")+" – "+start.AddDays(4).ToString("MMM d, yyyy");return;}
             if(calendarMode=="Month"){agendaHost.Child=BuildMonthAgenda(selected);range.Text=selected.ToString("MMMM yyyy");return;}
-            var weekStart=StartOfWeek(selected);agendaHost.Child=BuildWeekAgenda(weekStart,7);range.Text=weekStart.ToString("MMM d")+" – "+weekStart.AddDays(6).ToString("d, yyyy");
+            var weekStart=StartOfWeek(selected);agendaHost.Child=BuildWeekAgenda(weekStart,7);range.Text=weekStart.ToString("MMM d")+" – "+weekStart.AddDays(6).ToString("MMM d, yyyy");
         }
         private void CalendarSelectionChanged(object sender,SelectionChangedEventArgs e)=>RefreshAgenda();
         private void CalendarTodayClick(object sender,RoutedEventArgs e){calendar.SelectedDate=DateTime.Today;RefreshAgenda();}

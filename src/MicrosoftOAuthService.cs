@@ -73,13 +73,14 @@ namespace MeetingDesk
                 if (completed == closed.Task) throw new OperationCanceledException("Microsoft sign-in was cancelled.");
                 if (completed != acceptTask) throw new TimeoutException("Microsoft sign-in timed out.");
                 string target;
+                Dictionary<string, string> query;
                 using (TcpClient client = await acceptTask)
                 using (NetworkStream stream = client.GetStream())
                 {
                     target = await OAuthSupport.ReadRequestTargetAsync(stream);
-                    await OAuthSupport.WriteBrowserResponseAsync(stream, "Microsoft");
+                    query = OAuthSupport.ParseQuery(new Uri("http://127.0.0.1" + target).Query);
+                    await OAuthSupport.WriteBrowserResponseAsync(stream, "Microsoft", query, state);
                 }
-                Dictionary<string, string> query = OAuthSupport.ParseQuery(new Uri("http://127.0.0.1" + target).Query);
                 if (!query.ContainsKey("state") || query["state"] != state) throw new InvalidOperationException("Microsoft returned an invalid OAuth state.");
                 if (query.ContainsKey("error")) throw new InvalidOperationException("Microsoft authorization failed: " + query["error"]);
                 if (!query.ContainsKey("code")) throw new InvalidOperationException("Microsoft did not return an authorization code.");

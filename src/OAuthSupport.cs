@@ -59,9 +59,12 @@ namespace MeetingDesk
             return normalized.TrimEnd('/');
         }
 
-        internal static Task WriteBrowserResponseAsync(NetworkStream stream, string providerName)
+        internal static Task WriteBrowserResponseAsync(NetworkStream stream, string providerName, Dictionary<string, string> query, string state)
         {
-            return WriteBrowserResponseAsync(stream, providerName + " connected", "Authorization received. You can return to MeetingDesk.");
+            string returnedState;
+            if (query.ContainsKey("code") && !query.ContainsKey("error") && query.TryGetValue("state", out returnedState) && returnedState == state)
+                return WriteBrowserResponseAsync(stream, providerName + " connected", "Authorization received. You can return to MeetingDesk.");
+            return WriteBrowserResponseAsync(stream, providerName + " not connected", "Authorization was not completed. You can return to MeetingDesk.");
         }
 
         internal static string ExtractError(string json)

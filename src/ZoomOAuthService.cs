@@ -35,6 +35,7 @@ namespace MeetingDesk
         private readonly HttpClient httpClient;
         private readonly string tokenPath;
         private ZoomOAuthConfig config;
+        private string configError;
         private ZoomTokenData token;
 
         public ZoomOAuthService()
@@ -86,7 +87,7 @@ namespace MeetingDesk
 
         public string ConfigurationHelp
         {
-            get { return "Zoom OAuth is not configured yet. Copy zoom-oauth.example.json to zoom-oauth.json, replace the public client ID, and register http://127.0.0.1/zoom/oauth/callback in the Zoom Marketplace OAuth allow list."; }
+            get { return (configError == null ? "" : configError + " ") + "Zoom OAuth is not configured yet. Copy zoom-oauth.example.json to zoom-oauth.json, replace the public client ID, and register http://127.0.0.1/zoom/oauth/callback in the Zoom Marketplace OAuth allow list."; }
         }
 
         internal async Task<string> GetZakAsync()
@@ -134,7 +135,7 @@ namespace MeetingDesk
                 using (NetworkStream stream = client.GetStream())
                 {
                     requestTarget = await ReadRequestTargetAsync(stream);
-                    await WriteBrowserResponseAsync(stream, "Zoom connected", "Authorization received. You can return to MeetingDesk.");
+                    await WriteBrowserResponseAsync(stream, "Zoom", ParseQuery(new Uri("http://127.0.0.1" + requestTarget).Query), state);
                 }
                 Uri callbackUri = new Uri("http://127.0.0.1" + requestTarget);
                 string callbackPath = callbackUri.AbsolutePath.TrimEnd('/');
@@ -504,7 +505,8 @@ namespace MeetingDesk
             foreach (string path in candidates)
             {
                 if (!File.Exists(path)) continue;
-                try { return DeserializeFile<ZoomOAuthConfig>(path); } catch { }
+                try { ZoomOAuthConfig loaded = DeserializeFile<ZoomOAuthConfig>(path); if (loaded == null) configError = path + " holds no readable Zoom settings."; return loaded; }
+                catch (Exception ex) { configError = path + " could not be read: " + ex.Message; }
             }
             return new ZoomOAuthConfig();
         }

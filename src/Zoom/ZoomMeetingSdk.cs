@@ -137,6 +137,7 @@ namespace MeetingDesk
             MethodInfo registrationMethod = authService.GetType().GetMethod("Add_CB_onAuthenticationReturn");
             if (registrationMethod == null) throw new InvalidOperationException("The Zoom SDK authentication callback is unavailable.");
             Type delegateType = registrationMethod.GetParameters()[0].ParameterType;
+            if (authenticationCallback != null) Invoke(authService, "Remove_CB_onAuthenticationReturn", authenticationCallback);
             authenticationCallback = CreateCallback(delegateType, OnAuthenticationReturn);
             registrationMethod.Invoke(authService, new object[] { authenticationCallback });
 

@@ -113,6 +113,8 @@ namespace MeetingDesk.Tests
             Assert.Equal(15, store.Settings.ReminderMinutes);
             Assert.True(store.Settings.AutomaticJoining);
             Assert.Equal(60, store.Settings.JoinAheadSeconds);
+            store.Save();
+            Assert.Equal("{ not json", File.ReadAllText(Path.Combine(TestProfile.AppData, "state.json.bak")));
         }
     }
 }

@@ -24,26 +24,33 @@ namespace MeetingDesk.Tests
             listener.Start();
             try
             {
-                using (TcpClient browser = new TcpClient())
+                async Task<string> Answer(string requestTarget, List<Dictionary<string, string>> queries)
                 {
-                    await browser.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-                    NetworkStream browserStream = browser.GetStream();
-                    byte[] request = Encoding.ASCII.GetBytes("GET /microsoft/oauth/callback?code=a%2Fb+c&state=s%3D1 HTTP/1.1\r\nHost: localhost\r\n\r\n");
-                    await browserStream.WriteAsync(request, 0, request.Length);
-                    string target;
-                    using (TcpClient callback = await listener.AcceptTcpClientAsync())
-                    using (NetworkStream stream = callback.GetStream())
+                    using (TcpClient browser = new TcpClient())
                     {
-                        target = await OAuthSupport.ReadRequestTargetAsync(stream);
-                        await OAuthSupport.WriteBrowserResponseAsync(stream, "Microsoft");
+                        await browser.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                        NetworkStream browserStream = browser.GetStream();
+                        byte[] request = Encoding.ASCII.GetBytes("GET " + requestTarget + " HTTP/1.1\r\nHost: localhost\r\n\r\n");
+                        await browserStream.WriteAsync(request, 0, request.Length);
+                        using (TcpClient callback = await listener.AcceptTcpClientAsync())
+                        using (NetworkStream stream = callback.GetStream())
+                        {
+                            string target = await OAuthSupport.ReadRequestTargetAsync(stream);
+                            Dictionary<string, string> query = OAuthSupport.ParseQuery(new Uri("http://127.0.0.1" + target).Query);
+                            queries.Add(query);
+                            await OAuthSupport.WriteBrowserResponseAsync(stream, "Microsoft", query, "s=1");
+                        }
+                        return await new StreamReader(browserStream).ReadToEndAsync();
                     }
-                    string page = await new StreamReader(browserStream).ReadToEndAsync();
-                    Assert.StartsWith("HTTP/1.1 200 OK", page);
-                    Assert.Contains("Microsoft connected", page);
-                    Dictionary<string, string> query = OAuthSupport.ParseQuery(new Uri("http://127.0.0.1" + target).Query);
-                    Assert.Equal("a/b c", query["code"]);
-                    Assert.Equal("s=1", query["state"]);
                 }
+                var received = new List<Dictionary<string, string>>();
+                string page = await Answer("/microsoft/oauth/callback?code=a%2Fb+c&state=s%3D1", received);
+                Assert.StartsWith("HTTP/1.1 200 OK", page);
+                Assert.Contains("Microsoft connected", page);
+                Assert.Equal("a/b c", received[0]["code"]);
+                Assert.Equal("s=1", received[0]["state"]);
+                Assert.Contains("Microsoft not connected", await Answer("/microsoft/oauth/callback?error=access_denied&state=s%3D1", received));
+                Assert.Contains("Microsoft not connected", await Answer("/microsoft/oauth/callback?code=x&state=other", received));
             }
             finally { listener.Stop(); }
         }
@@ -97,6 +104,10 @@ namespace MeetingDesk.Tests
             Environment.SetEnvironmentVariable("MEETINGDESK_ZOOM_CLIENT_ID", "REPLACE_WITH_YOUR_ZOOM_CLIENT_ID");
             try { Assert.False(new ZoomOAuthService().IsConfigured); }
             finally { Environment.SetEnvironmentVariable("MEETINGDESK_ZOOM_CLIENT_ID", null); }
+            string file = Path.Combine(TestProfile.AppData, "zoom-oauth.json");
+            File.WriteAllText(file, "{ \"client_id\": ");
+            try { Assert.StartsWith(file + " holds no readable Zoom settings.", new ZoomOAuthService().ConfigurationHelp); }
+            finally { File.Delete(file); }
         }
 
         [Fact]
