@@ -131,16 +131,17 @@ namespace MeetingDesk
                 if (completed == timeoutTask) throw new TimeoutException("Zoom sign-in timed out. Start the connection again when you are ready.");
                 TcpClient client = await acceptTask;
                 string requestTarget;
+                Dictionary<string, string> query;
                 using (client)
                 using (NetworkStream stream = client.GetStream())
                 {
                     requestTarget = await ReadRequestTargetAsync(stream);
-                    await WriteBrowserResponseAsync(stream, "Zoom", ParseQuery(new Uri("http://127.0.0.1" + requestTarget).Query), state);
+                    query = ParseQuery(new Uri("http://127.0.0.1" + requestTarget).Query);
+                    await WriteBrowserResponseAsync(stream, "Zoom", query, state);
                 }
                 Uri callbackUri = new Uri("http://127.0.0.1" + requestTarget);
                 string callbackPath = callbackUri.AbsolutePath.TrimEnd('/');
                 if (!string.Equals(callbackPath, redirectPath.TrimEnd('/'), StringComparison.Ordinal)) throw new InvalidOperationException("Zoom returned the authorization response to an unexpected callback path.");
-                Dictionary<string, string> query = ParseQuery(callbackUri.Query);
                 string returnedState;
                 if (!query.TryGetValue("state", out returnedState) || returnedState != state) throw new InvalidOperationException("Zoom returned an invalid OAuth state. The connection was stopped for your protection.");
                 string error;

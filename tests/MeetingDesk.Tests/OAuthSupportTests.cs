@@ -24,7 +24,8 @@ namespace MeetingDesk.Tests
             listener.Start();
             try
             {
-                async Task<string> Answer(string requestTarget, List<Dictionary<string, string>> queries)
+                Dictionary<string, string> received = null;
+                async Task<string> Answer(string requestTarget)
                 {
                     using (TcpClient browser = new TcpClient())
                     {
@@ -36,21 +37,19 @@ namespace MeetingDesk.Tests
                         using (NetworkStream stream = callback.GetStream())
                         {
                             string target = await OAuthSupport.ReadRequestTargetAsync(stream);
-                            Dictionary<string, string> query = OAuthSupport.ParseQuery(new Uri("http://127.0.0.1" + target).Query);
-                            queries.Add(query);
-                            await OAuthSupport.WriteBrowserResponseAsync(stream, "Microsoft", query, "s=1");
+                            received = OAuthSupport.ParseQuery(new Uri("http://127.0.0.1" + target).Query);
+                            await OAuthSupport.WriteBrowserResponseAsync(stream, "Microsoft", received, "s=1");
                         }
                         return await new StreamReader(browserStream).ReadToEndAsync();
                     }
                 }
-                var received = new List<Dictionary<string, string>>();
-                string page = await Answer("/microsoft/oauth/callback?code=a%2Fb+c&state=s%3D1", received);
+                string page = await Answer("/microsoft/oauth/callback?code=a%2Fb+c&state=s%3D1");
                 Assert.StartsWith("HTTP/1.1 200 OK", page);
                 Assert.Contains("Microsoft connected", page);
-                Assert.Equal("a/b c", received[0]["code"]);
-                Assert.Equal("s=1", received[0]["state"]);
-                Assert.Contains("Microsoft not connected", await Answer("/microsoft/oauth/callback?error=access_denied&state=s%3D1", received));
-                Assert.Contains("Microsoft not connected", await Answer("/microsoft/oauth/callback?code=x&state=other", received));
+                Assert.Equal("a/b c", received["code"]);
+                Assert.Equal("s=1", received["state"]);
+                Assert.Contains("Microsoft not connected", await Answer("/microsoft/oauth/callback?error=access_denied&state=s%3D1"));
+                Assert.Contains("Microsoft not connected", await Answer("/microsoft/oauth/callback?code=x&state=other"));
             }
             finally { listener.Stop(); }
         }
